@@ -1,0 +1,17 @@
+using Oblatix.ManicTime.Client.Main.Views;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
+{
+    /// <summary>
+    /// Interaction logic for AddExchangeCalendarSourceTimelineView.xaml
+    /// </summary>
+    public partial class AddExchangeCalendarSourceTimelineView : ViewControl
+    {
+        //---------------------------------------------------------------------------
+        public
+        AddExchangeCalendarSourceTimelineView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,13 @@
+#pragma warning disable CA1416
+using Oblatix.ManicTime.Client.Main.Views;
+
+namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
+{
+    public partial class AddOutlookCalendarSourceTimelineView : ViewControl
+    {
+        public AddOutlookCalendarSourceTimelineView()
+        {
+            InitializeComponent();
+        }
+    }
+}

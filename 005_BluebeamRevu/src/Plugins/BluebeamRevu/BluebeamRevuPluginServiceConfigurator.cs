@@ -1,0 +1,15 @@
+using Microsoft.Extensions.DependencyInjection;
+
+using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+namespace Plugins.BluebeamRevu
+{
+	public class BluebeamRevuPluginServiceConfigurator : IServiceConfigurator
+	{
+		public void ConfigureServices( IServiceCollection services )
+		{
+			services.AddSingleton<IDocumentRetreiver, BluebeamRevuRetriever>();
+		}
+	}
+}

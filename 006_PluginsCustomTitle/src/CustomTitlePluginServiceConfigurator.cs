@@ -1,0 +1,30 @@
+using ManicTime;
+using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Microsoft.Extensions.DependencyInjection;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+namespace Plugins.CustomTitle
+{
+    public class CustomTitlePluginServiceConfigurator : IServiceConfigurator
+    {
+        private readonly PluginContext _pluginContext;
+
+        public CustomTitlePluginServiceConfigurator(PluginContext pluginContext)
+        {
+            _pluginContext = pluginContext;
+        }
+
+        public void ConfigureServices(IServiceCollection services)
+        {
+            CustomTitleRetreiver customTitleRetreiver = null;
+            var jumpListRecentFileRetrieveer = new JumpListRecentFileRetriever();
+            services.AddSingleton(jumpListRecentFileRetrieveer);
+            // The retriever is created by hand so that the same instance is registered under both
+            // IDocumentRetreiver and its own type.
+            customTitleRetreiver = new CustomTitleRetreiver(_pluginContext.AssemblyDir, _pluginContext.ContentDir, jumpListRecentFileRetrieveer);
+            services.AddSingleton<IDocumentRetreiver>(customTitleRetreiver);
+            // The plugin constructor receives this instance through its own type.
+            services.AddSingleton(customTitleRetreiver);
+        }
+    }
+}
