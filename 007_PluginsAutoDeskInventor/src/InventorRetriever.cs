@@ -66,4 +66,20 @@ public class InventorRetriever : DocumentRetreiverBase
     }
 
     private readonly Dictionary<string, DocumentInfo> mCachedDocuments = new Dictionary<string, DocumentInfo>();
+
+    protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+    {
+        var windowTitle = application.WindowTitle ?? "";
+        try
+        {
+            var document = RetrieveCurrentDocument();
+            mCachedDocuments[windowTitle] = document;
+            return document;
+        }
+        catch (COMException ex) when (unchecked((uint)ex.ErrorCode) == RpcServerCallRetryLater)
+        {
+            // Inventor is busy: the document last seen under this window title stands.
+            return mCachedDocuments.GetValueOrDefault(windowTitle);
+        }
+    }
 }

@@ -1,0 +1,63 @@
+// Does the host application's part: loads every plug-in part and calls what they registered.
+// dotnet run --project example -- [--data DIR] [--set "name=value"]... track
+using System;
+using System.Collections.Generic;
+using System.IO;
+using HostStandIn;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using Oblatix.ManicTime.Shared.AppSettings;
+
+var settings = new Dictionary<string, string>();
+var dataDir = Path.GetFullPath("data");
+var rest = new List<string>();
+for (var i = 0; i < args.Length; i++)
+{
+    if (args[i] == "--set" && i + 1 < args.Length)
+    {
+        var pair = args[++i].Split('=', 2);
+        settings[pair[0]] = pair.Length > 1 ? pair[1] : "";
+    }
+    else if (args[i] == "--data" && i + 1 < args.Length)
+        dataDir = Path.GetFullPath(args[++i]);
+    else
+        rest.Add(args[i]);
+}
+
+using var host = new PluginHost(dataDir);
+host.Services.AddHostServices(new GlobalAppSettings(dataDir, settings));
+foreach (var part in new[]
+         {
+             typeof(Plugins.Acrobat.AcrobatRetreiver), typeof(Plugins.BluebeamRevu.BluebeamRevuRetriever),
+             typeof(Plugins.AutoDeskInventor.InventorRetriever),
+         })
+    host.Load(part.Assembly);
+host.Start();
+Console.Error.WriteLine($"data directory: {dataDir}");
+
+switch (rest.Count > 0 ? rest[0] : "")
+{
+    case "track":
+        string line;
+        while ((line = Console.In.ReadLine()) != null)
+        {
+            var fields = line.Split('\t');
+            if (fields.Length < 3)
+                continue;
+            var application = new ApplicationInfo
+            {
+                ProcessName = fields[0],
+                ProcessId = int.TryParse(fields[1], out var pid) ? pid : null,
+                WindowTitle = fields[2],
+                ProductMajorPart = fields.Length > 3 && int.TryParse(fields[3], out var major) ? major : null,
+            };
+            var document = host.GetDocument(application);
+            Console.WriteLine(document == null
+                ? $"{application.ProcessName}: no document"
+                : $"{application.ProcessName}: group={document.DocumentGroupName} name={document.DocumentName} type={document.DocumentType}");
+        }
+        break;
+    default:
+        Console.Error.WriteLine("usage: [--data DIR] [--set \"name=value\"]... track");
+        return 2;
+}
+return 0;

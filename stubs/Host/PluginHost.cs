@@ -1,0 +1,105 @@
+// The host application's part in loading and calling plug-in parts, as the example and the tests
+// need it: one service collection for the host's services and every part's, then the [Plugin]
+// classes, then the calls the host makes once a second.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using Microsoft.Extensions.DependencyInjection;
+using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Plugins;
+using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+
+namespace HostStandIn
+{
+    public class PluginHost : IDisposable
+    {
+        private readonly List<Assembly> _assemblies = new();
+        private ServiceProvider _provider;
+
+        public PluginHost(string dataDir)
+        {
+            DataDir = dataDir;
+            Directory.CreateDirectory(dataDir);
+        }
+
+        public string DataDir { get; }
+
+        /// <summary>The host's own services and every loaded part's.</summary>
+        public IServiceCollection Services { get; } = new ServiceCollection();
+
+        public IServiceProvider Provider => _provider;
+
+        public List<object> Plugins { get; } = new();
+
+        public static string AssemblyDirOf(string dataDir, Assembly assembly) =>
+            Path.Combine(dataDir, "Plugins", assembly.GetName().Name);
+
+        public static string ContentDirOf(string dataDir, Assembly assembly) =>
+            Path.Combine(dataDir, "PluginContent", assembly.GetName().Name);
+
+        /// <summary>Creates the part's configurators and lets them fill the service collection.</summary>
+        public void Load(Assembly assembly)
+        {
+            _assemblies.Add(assembly);
+            var context = new PluginContext(AssemblyDirOf(DataDir, assembly), ContentDirOf(DataDir, assembly), assembly.GetName().Name);
+            Directory.CreateDirectory(context.AssemblyDir);
+            Directory.CreateDirectory(context.ContentDir);
+            foreach (var type in assembly.GetTypes().Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
+            {
+                var constructor = type.GetConstructors().Single();
+                var configurator = (IServiceConfigurator)constructor.Invoke(constructor.GetParameters()
+                    .Select(p => p.ParameterType == typeof(PluginContext) ? context : throw new InvalidOperationException($"{type} asks for {p.ParameterType}"))
+                    .ToArray());
+                configurator.ConfigureServices(Services);
+            }
+        }
+
+        /// <summary>Builds the container, with a Func of each registered service, and creates every [Plugin] class.</summary>
+        public void Start()
+        {
+            var makeFunc = typeof(PluginHost).GetMethod(nameof(MakeFunc), BindingFlags.NonPublic | BindingFlags.Static);
+            foreach (var serviceType in Services.Select(d => d.ServiceType).Where(t => !t.IsGenericTypeDefinition).Distinct().ToArray())
+            {
+                var factory = makeFunc.MakeGenericMethod(serviceType);
+                Services.AddTransient(typeof(Func<>).MakeGenericType(serviceType), sp => factory.Invoke(null, new object[] { sp }));
+            }
+            _provider = Services.BuildServiceProvider();
+            foreach (var pluginType in _assemblies.SelectMany(a => a.GetTypes()).Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
+                Plugins.Add(ActivatorUtilities.CreateInstance(_provider, pluginType));
+        }
+
+        private static Func<T> MakeFunc<T>(IServiceProvider provider) => () => provider.GetRequiredService<T>();
+
+        /// <summary>Asks the document retrievers in CallOrder; the first document with a group name wins.</summary>
+        public DocumentInfo GetDocument(ApplicationInfo application)
+        {
+            var retrievers = _provider.GetServices<IDocumentRetreiver>()
+                .OrderBy(r => r.GetType().GetCustomAttribute<DocumentRetreiverAttribute>()?.CallOrder ?? new DocumentRetreiverAttribute().CallOrder);
+            foreach (var retriever in retrievers)
+            {
+                try
+                {
+                    var document = retriever.GetDocument(application);
+                    if (!string.IsNullOrEmpty(document?.DocumentGroupName))
+                        return document;
+                }
+                catch (Exception ex)
+                {
+                    ApplicationLog.WriteError(ex);
+                }
+            }
+            return null;
+        }
+
+        public void Dispose()
+        {
+            foreach (var plugin in Plugins.OfType<IDisposable>())
+                plugin.Dispose();
+            _provider?.Dispose();
+        }
+    }
+}
