@@ -28,7 +28,7 @@ host.Services.AddHostServices(new GlobalAppSettings(dataDir, settings));
 foreach (var part in new[]
          {
              typeof(Plugins.Acrobat.AcrobatRetreiver), typeof(Plugins.BluebeamRevu.BluebeamRevuRetriever),
-             typeof(Plugins.AutoDeskInventor.InventorRetriever),
+             typeof(Plugins.AutoDeskInventor.InventorRetriever), typeof(Plugins.CustomTitle.CustomTitlePlugin),
          })
     host.Load(part.Assembly);
 host.Start();
