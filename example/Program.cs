@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using HostStandIn;
+using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Oblatix.ManicTime.Shared.AppSettings;
 
@@ -29,6 +30,7 @@ foreach (var part in new[]
          {
              typeof(Plugins.Acrobat.AcrobatRetreiver), typeof(Plugins.BluebeamRevu.BluebeamRevuRetriever),
              typeof(Plugins.AutoDeskInventor.InventorRetriever), typeof(Plugins.CustomTitle.CustomTitlePlugin),
+             typeof(Plugins.Socket.SocketDocumentRetreiver),
          })
     host.Load(part.Assembly);
 host.Start();
@@ -51,9 +53,11 @@ switch (rest.Count > 0 ? rest[0] : "")
                 ProductMajorPart = fields.Length > 3 && int.TryParse(fields[3], out var major) ? major : null,
             };
             var document = host.GetDocument(application);
-            Console.WriteLine(document == null
+            var status = host.GetStatus(new ActiveProcess { ProcessName = application.ProcessName, ProcessId = application.ProcessId });
+            Console.WriteLine((document == null
                 ? $"{application.ProcessName}: no document"
-                : $"{application.ProcessName}: group={document.DocumentGroupName} name={document.DocumentName} type={document.DocumentType}");
+                : $"{application.ProcessName}: group={document.DocumentGroupName} name={document.DocumentName} type={document.DocumentType}"
+                  + (document.Title == null ? "" : $" title={document.Title}")) + (status == null ? "" : $" status={status}"));
         }
         break;
     default:

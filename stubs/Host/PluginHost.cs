@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Shared.Logging;
@@ -86,6 +87,27 @@ namespace HostStandIn
                     var document = retriever.GetDocument(application);
                     if (!string.IsNullOrEmpty(document?.DocumentGroupName))
                         return document;
+                }
+                catch (Exception ex)
+                {
+                    ApplicationLog.WriteError(ex);
+                }
+            }
+            return null;
+        }
+
+        /// <summary>Asks the application status providers, higher priority first; the first status given wins.</summary>
+        public ApplicationStatus? GetStatus(ActiveProcess process)
+        {
+            var providers = _provider.GetServices<IApplicationStatusProvider>()
+                .OrderByDescending(p => p.GetType().GetCustomAttribute<ApplicationStatusProviderAttribute>()?.ApplicationStatusPriority ?? ApplicationStatusPriority.Normal);
+            foreach (var provider in providers)
+            {
+                try
+                {
+                    var status = provider.GetApplicationStatus(process, 0);
+                    if (status != null)
+                        return status;
                 }
                 catch (Exception ex)
                 {

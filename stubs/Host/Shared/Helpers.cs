@@ -42,3 +42,13 @@ namespace Oblatix.ManicTime.Shared.Helpers
         }
     }
 }
+
+namespace Oblatix.ManicTime.Shared.Helpers
+{
+    public static class UriParserHelper
+    {
+        /// <summary>An absolute URI, or null when the text is not one.</summary>
+        public static Uri TryParse(string text) =>
+            Uri.TryCreate(text?.Trim(), UriKind.Absolute, out var uri) ? uri : null;
+    }
+}
