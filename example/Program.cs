@@ -4,6 +4,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using HostStandIn;
+using Microsoft.Extensions.DependencyInjection;
+using Oblatix.ManicTime.Common.Plugins.Timelines.Tags;
+using Oblatix.ManicTime.Common.Servers.ServerTags;
+using Oblatix.ManicTime.Common.TagSources;
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Oblatix.ManicTime.Shared.AppSettings;
@@ -30,7 +34,7 @@ foreach (var part in new[]
          {
              typeof(Plugins.Acrobat.AcrobatRetreiver), typeof(Plugins.BluebeamRevu.BluebeamRevuRetriever),
              typeof(Plugins.AutoDeskInventor.InventorRetriever), typeof(Plugins.CustomTitle.CustomTitlePlugin),
-             typeof(Plugins.Socket.SocketDocumentRetreiver),
+             typeof(Plugins.Socket.SocketDocumentRetreiver), typeof(ServerTagSource),
          })
     host.Load(part.Assembly);
 host.Start();
@@ -60,8 +64,23 @@ switch (rest.Count > 0 ? rest[0] : "")
                   + (document.Title == null ? "" : $" title={document.Title}")) + (status == null ? "" : $" status={status}"));
         }
         break;
+    case "tags":
+        var hub = host.Provider.GetRequiredService<IEventHub>();
+        hub.Subscribe<ServerTagSourceServerBeforeChangeEvent>(e => Console.WriteLine($"server changes: {e.OldServerUrl ?? "(none)"} -> {e.NewServerUrl}"));
+        hub.Subscribe<ServerTagCacheUpdatedEvent>(e => Console.WriteLine($"tag cache updated from {e.Server.Url}: {e.Error?.ToString() ?? "ok"}"));
+        host.InitializeTagSources(new Dictionary<Type, string> { [typeof(ServerTagSource)] = "ManicTime.TagSource.ServerTags" });
+        var tagSources = host.Provider.GetRequiredService<TagSourceService>();
+        var cache = host.Provider.GetRequiredService<ITagSourceCache>();
+        foreach (var instance in tagSources.GetTagSourceInstances())
+        {
+            tagSources.GetLiveInstance(instance.Id).RunUpdate();
+            Console.WriteLine($"instance {instance.Id} {instance.Name}, cache timestamp {cache.GetTimestamp(instance.Id)}");
+            foreach (var item in cache.GetItems(instance.Id))
+                Console.WriteLine($"  [{string.Join("] [", item.Tags)}]{(item.Notes == null ? "" : " notes: " + item.Notes)}{(item.IsApproved ? " approved" : "")}");
+        }
+        break;
     default:
-        Console.Error.WriteLine("usage: [--data DIR] [--set \"name=value\"]... track");
+        Console.Error.WriteLine("usage: [--data DIR] [--set \"name=value\"]... track | tags");
         return 2;
 }
 return 0;

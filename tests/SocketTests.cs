@@ -9,31 +9,39 @@ using Xunit;
 
 namespace Tests;
 
+/// <summary>The part loaded by the host, and the browser extension's socket, kept open as the extension keeps it.</summary>
 public sealed class SocketHostFixture : IDisposable
 {
     public TestHost Host { get; } = new TestHost(typeof(SocketDocumentRetreiver)).Start();
+    public ClientWebSocket Client { get; } = new();
 
-    public void Dispose() => Host.Dispose();
+    public SocketHostFixture()
+    {
+        Client.ConnectAsync(new Uri($"ws://127.0.0.1:{DocumentSocketServer.PORT}/"), CancellationToken.None).Wait();
+        // The served websocket-sharp build fails a session whose first message arrives before it has
+        // finished opening (it uses delegate BeginInvoke, which .NET does not support).
+        Thread.Sleep(500);
+    }
+
+    public void Dispose()
+    {
+        Client.Dispose();
+        Host.Dispose();
+    }
 }
 
 /// <summary>The browser extension's side: JSON messages over a WebSocket to the part's own server.</summary>
 public class SocketTests : IClassFixture<SocketHostFixture>
 {
     private readonly TestHost _host;
+    private readonly ClientWebSocket _client;
 
-    public SocketTests(SocketHostFixture fixture) => _host = fixture.Host;
+    public SocketTests(SocketHostFixture fixture) => (_host, _client) = (fixture.Host, fixture.Client);
 
-    private static void Send(string json)
+    private void Send(string json)
     {
-        using var client = new ClientWebSocket();
-        client.ConnectAsync(new Uri($"ws://127.0.0.1:{DocumentSocketServer.PORT}/"), CancellationToken.None).Wait();
-        // The served websocket-sharp build fails a session whose first message arrives before it has
-        // finished opening (it uses delegate BeginInvoke, which .NET does not support), and drops
-        // messages not yet handled when the close arrives: the extension keeps its socket open.
-        Thread.Sleep(300);
-        client.SendAsync(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-        Thread.Sleep(300);
-        client.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).Wait();
+        lock (_client)
+            _client.SendAsync(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
     }
 
     private DocumentInfo WaitForDocument(string process, int? pid)

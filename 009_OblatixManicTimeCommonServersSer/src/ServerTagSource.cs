@@ -2,12 +2,9 @@ using Oblatix.ManicTime.Common.Messaging;
 using Oblatix.ManicTime.Common.Plugins.Timelines.Tags;
 using Oblatix.ManicTime.Common.ServerHttp;
 using Oblatix.ManicTime.Common.TagSources;
-using Oblatix.ManicTime.Common.Utilities;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Exceptions;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Tags;
-using Oblatix.ManicTime.Shared.Threading;
 using ManicTime.Client.Synchronization;
 
 namespace Oblatix.ManicTime.Common.Servers.ServerTags;

@@ -10,6 +10,8 @@ using ManicTime;
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Microsoft.Extensions.DependencyInjection;
+using Oblatix.ManicTime.Common.Plugins.Timelines.Tags;
+using Oblatix.ManicTime.Common.TagSources;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Plugins;
 using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
@@ -115,6 +117,17 @@ namespace HostStandIn
                 }
             }
             return null;
+        }
+
+        /// <summary>
+        /// Hands each tag source its service info (the id from its part's manifest), then tells the
+        /// parts that the tag source service is ready.
+        /// </summary>
+        public void InitializeTagSources(IReadOnlyDictionary<Type, string> serviceIds)
+        {
+            foreach (var tagSource in _provider.GetServices<ITagSource>())
+                tagSource.ServiceInfo = new ServiceInfo(serviceIds[tagSource.GetType()]);
+            _provider.GetRequiredService<IEventHub>().Publish(new TagSourceServiceInitializedEvent());
         }
 
         public void Dispose()

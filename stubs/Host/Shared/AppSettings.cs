@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.ComponentModel;
 using System.Globalization;
+using System.Reactive.Subjects;
 
 namespace Oblatix.ManicTime.Shared.AppSettings
 {
@@ -15,11 +16,12 @@ namespace Oblatix.ManicTime.Shared.AppSettings
         T Get<T>(string name);
     }
 
-    public class GlobalAppSettings
+    /// <summary>Observable: subscribers get each new snapshot after a change.</summary>
+    public class GlobalAppSettings : IObservable<IGlobalAppSettingsSnapshot>
     {
         private readonly object _sync = new();
+        private readonly Subject<IGlobalAppSettingsSnapshot> _changes = new();
         private Snapshot _current;
-        private event Action<IGlobalAppSettingsSnapshot> Changed;
 
         public GlobalAppSettings(string dataDirectory, IReadOnlyDictionary<string, string> values = null)
         {
@@ -39,27 +41,10 @@ namespace Oblatix.ManicTime.Shared.AppSettings
                     return;
                 snapshot = _current = new Snapshot(_current.DataDirectory, values);
             }
-            Changed?.Invoke(snapshot);
+            _changes.OnNext(snapshot);
         }
 
-        public IDisposable Subscribe(Action<IGlobalAppSettingsSnapshot> onChange)
-        {
-            Changed += onChange;
-            return new Subscription(() => Changed -= onChange);
-        }
-
-        private class Subscription : IDisposable
-        {
-            private Action _dispose;
-
-            public Subscription(Action dispose) => _dispose = dispose;
-
-            public void Dispose()
-            {
-                _dispose?.Invoke();
-                _dispose = null;
-            }
-        }
+        public IDisposable Subscribe(IObserver<IGlobalAppSettingsSnapshot> observer) => _changes.Subscribe(observer);
 
         private class Snapshot : IGlobalAppSettingsSnapshot
         {
