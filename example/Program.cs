@@ -2,12 +2,16 @@
 // dotnet run --project example -- [--data DIR] [--set "name=value"]... track
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using HostStandIn;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Common.Plugins.Timelines.Tags;
 using Oblatix.ManicTime.Common.Servers.ServerTags;
 using Oblatix.ManicTime.Common.TagSources;
+using Oblatix.ManicTime.Plugins.Activities;
+using Oblatix.ManicTime.Shared.DayStartShifting;
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Oblatix.ManicTime.Shared.AppSettings;
@@ -35,6 +39,7 @@ foreach (var part in new[]
              typeof(Plugins.Acrobat.AcrobatRetreiver), typeof(Plugins.BluebeamRevu.BluebeamRevuRetriever),
              typeof(Plugins.AutoDeskInventor.InventorRetriever), typeof(Plugins.CustomTitle.CustomTitlePlugin),
              typeof(Plugins.Socket.SocketDocumentRetreiver), typeof(ServerTagSource),
+             typeof(ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarPlugin),
          })
     host.Load(part.Assembly);
 host.Start();
@@ -64,6 +69,35 @@ switch (rest.Count > 0 ? rest[0] : "")
                   + (document.Title == null ? "" : $" title={document.Title}")) + (status == null ? "" : $" status={status}"));
         }
         break;
+    case "timeline":
+        var registry = host.Timelines();
+        foreach (var name in registry.SourceTypes.Keys.Where(n => rest.Count < 2 || n == rest[1]))
+            Console.WriteLine($"source type {name}: timeline type {registry.TimelineTypes.ContainsKey(name)}, timeline factory {registry.TimelineFactories.ContainsKey(name)}, "
+                + $"entity factory {registry.EntityFactories.ContainsKey(name)}, activity fetcher {registry.ActivityFetchers.ContainsKey(name)}, "
+                + $"day view loader {registry.DayViewLoaders.ContainsKey(name)}, add-timeline wizard {registry.AddTimelineViewModelFactories.ContainsKey(name)}");
+        if (rest.Count < 5)
+            break;
+        var timeline = host.CreateTimeline(rest[1], File.ReadAllText(rest[2]));
+        DateTime from = DateTime.Parse(rest[3], CultureInfo.InvariantCulture), to = DateTime.Parse(rest[4], CultureInfo.InvariantCulture);
+        var (result, error) = host.LoadDayView(timeline, from, to);
+        Console.WriteLine($"day view {from:yyyy-MM-dd HH:mm} - {to:yyyy-MM-dd HH:mm}: " + (error == null ? "" : $"failed: {error.GetBaseException().Message}"));
+        foreach (var activity in result?.Activities ?? Array.Empty<Activity>())
+            Print(activity);
+        var dayShift = settingsSnapshot(host).GetDayStartShift();
+        for (var day = (from - dayShift).ToDayNumber(); day < (to - dayShift).ToDayNumber() || day == (from - dayShift).ToDayNumber(); day++)
+        {
+            Console.WriteLine($"activities of {day.AsStartDateTime(dayShift):yyyy-MM-dd}:");
+            try
+            {
+                foreach (var activity in host.FetchActivities(timeline, day, day))
+                    Print(activity);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"  failed: {ex.GetBaseException().Message}");
+            }
+        }
+        break;
     case "tags":
         var hub = host.Provider.GetRequiredService<IEventHub>();
         hub.Subscribe<ServerTagSourceServerBeforeChangeEvent>(e => Console.WriteLine($"server changes: {e.OldServerUrl ?? "(none)"} -> {e.NewServerUrl}"));
@@ -80,7 +114,12 @@ switch (rest.Count > 0 ? rest[0] : "")
         }
         break;
     default:
-        Console.Error.WriteLine("usage: [--data DIR] [--set \"name=value\"]... track | tags");
+        Console.Error.WriteLine("usage: [--data DIR] [--set \"name=value\"]... track | tags | timeline [<source type> <timeline.json> <from> <to>]");
         return 2;
 }
 return 0;
+
+static IGlobalAppSettingsSnapshot settingsSnapshot(PluginHost host) => host.Provider.GetRequiredService<GlobalAppSettings>().GetSnapshot();
+
+static void Print(Activity activity) =>
+    Console.WriteLine($"  {activity.Group?.DisplayName} (colour {activity.Group?.Color:X8}) {activity.StartTime:yyyy-MM-dd HH:mm} - {activity.EndTime:yyyy-MM-dd HH:mm} {activity.DisplayName}{(activity.IsActive ? "" : " (inactive)")}");

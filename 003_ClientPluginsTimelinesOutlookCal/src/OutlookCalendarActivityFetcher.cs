@@ -1,5 +1,4 @@
 using Oblatix.ManicTime.Client.Plugins;
-using Oblatix.ManicTime.Client.Plugins.Description;
 using Oblatix.ManicTime.Common;
 using Oblatix.ManicTime.Plugins;
 using Oblatix.ManicTime.Plugins.Activities;
@@ -7,7 +6,6 @@ using Oblatix.ManicTime.Plugins.Groups;
 using Oblatix.ManicTime.Plugins.Timelines;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DayStartShifting;
-using Oblatix.ManicTime.Shared.ManicTimeGrammar;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,10 @@
 // The host application's own services, as the parts ask for them from the container.
 using Microsoft.Extensions.DependencyInjection;
+using Oblatix.ManicTime.Client;
+using Oblatix.ManicTime.Client.Views;
+using Oblatix.ManicTime.Common;
 using Oblatix.ManicTime.Common.Messaging;
+using Oblatix.ManicTime.Plugins;
 using Oblatix.ManicTime.Common.Plugins.Timelines.Tags;
 using Oblatix.ManicTime.Common.TagSources;
 using Oblatix.ManicTime.Shared.AppSettings;
@@ -16,6 +20,12 @@ namespace HostStandIn
             services.AddSingleton<ITagSourceCache, TagSourceCache>();
             services.AddSingleton<TagSourceService>();
             services.AddSingleton<MessageClient>();
+            services.AddSingleton<TimelineRegistry>();
+            services.AddSingleton<ITimelineTypeRegistry>(sp => sp.GetRequiredService<TimelineRegistry>());
+            services.AddSingleton<ISourceTypeRegistry>(sp => sp.GetRequiredService<TimelineRegistry>());
+            services.AddSingleton<ITimelineFactory>(sp => sp.GetRequiredService<TimelineRegistry>());
+            services.AddSingleton<ITimelineEntityFactory>(sp => sp.GetRequiredService<TimelineRegistry>());
+            services.AddSingleton<ITranslator, Translator>();
             return services;
         }
     }

@@ -20,7 +20,7 @@ namespace HostStandIn
 {
     public class PluginHost : IDisposable
     {
-        private readonly List<Assembly> _assemblies = new();
+        private readonly Dictionary<Assembly, PluginContext> _contexts = new();
         private ServiceProvider _provider;
 
         public PluginHost(string dataDir)
@@ -47,11 +47,10 @@ namespace HostStandIn
         /// <summary>Creates the part's configurators and lets them fill the service collection.</summary>
         public void Load(Assembly assembly)
         {
-            _assemblies.Add(assembly);
-            var context = new PluginContext(AssemblyDirOf(DataDir, assembly), ContentDirOf(DataDir, assembly), assembly.GetName().Name);
+            var context = _contexts[assembly] = new PluginContext(AssemblyDirOf(DataDir, assembly), ContentDirOf(DataDir, assembly), assembly.GetName().Name);
             Directory.CreateDirectory(context.AssemblyDir);
             Directory.CreateDirectory(context.ContentDir);
-            foreach (var type in assembly.GetTypes().Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
+            foreach (var type in LoadableTypes(assembly).Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
             {
                 var constructor = type.GetConstructors().Single();
                 var configurator = (IServiceConfigurator)constructor.Invoke(constructor.GetParameters()
@@ -71,8 +70,24 @@ namespace HostStandIn
                 Services.AddTransient(typeof(Func<>).MakeGenericType(serviceType), sp => factory.Invoke(null, new object[] { sp }));
             }
             _provider = Services.BuildServiceProvider();
-            foreach (var pluginType in _assemblies.SelectMany(a => a.GetTypes()).Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
-                Plugins.Add(ActivatorUtilities.CreateInstance(_provider, pluginType));
+            foreach (var (assembly, context) in _contexts)
+                foreach (var pluginType in LoadableTypes(assembly).Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
+                    Plugins.Add(pluginType.GetConstructors().Single().GetParameters().Any(p => p.ParameterType == typeof(PluginContext))
+                        ? ActivatorUtilities.CreateInstance(_provider, pluginType, context)
+                        : ActivatorUtilities.CreateInstance(_provider, pluginType));
+        }
+
+        /// <summary>The part's types, less those that need WPF, which does not run here.</summary>
+        private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                return ex.Types.Where(t => t != null);
+            }
         }
 
         private static Func<T> MakeFunc<T>(IServiceProvider provider) => () => provider.GetRequiredService<T>();

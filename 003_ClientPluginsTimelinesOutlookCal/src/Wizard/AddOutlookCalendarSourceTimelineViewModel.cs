@@ -231,8 +231,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                 OutlookCalendarTimeline timeline;
                 if (State.EditedTimeline == null)
                 {
-                    timeline = (OutlookCalendarTimeline)_timelineFactory.Create(OutlookCalendarPlugin.Id, OutlookCalendarPlugin.Id);
-                    timeline.SourceTypeName = OutlookCalendarPlugin.Id;
+                    timeline = (OutlookCalendarTimeline)_timelineFactory.Create(OutlookCalendarPlugin.SourceTypeName, OutlookCalendarPlugin.SourceTypeName);
+                    timeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
                 }
                 else
                 {
