@@ -39,7 +39,7 @@ foreach (var part in new[]
              typeof(Plugins.Acrobat.AcrobatRetreiver), typeof(Plugins.BluebeamRevu.BluebeamRevuRetriever),
              typeof(Plugins.AutoDeskInventor.InventorRetriever), typeof(Plugins.CustomTitle.CustomTitlePlugin),
              typeof(Plugins.Socket.SocketDocumentRetreiver), typeof(ServerTagSource),
-             typeof(ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarPlugin),
+             typeof(ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarPlugin), typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarPlugin),
          })
     host.Load(part.Assembly);
 host.Start();

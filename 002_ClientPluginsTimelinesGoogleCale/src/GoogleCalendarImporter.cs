@@ -1,13 +1,12 @@
 using System;
 using System.Linq;
-using Oblatix.CyveTor.Common;
-using Oblatix.CyveTor.Plugins;
-using Oblatix.CyveTor.Plugins.Activities;
-using Oblatix.CyveTor.Plugins.Groups;
-using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.DayStartShifting;
-using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
-using Oblatix.CyveTor.Shared.Time;
+using Oblatix.ManicTime.Common;
+using Oblatix.ManicTime.Plugins;
+using Oblatix.ManicTime.Plugins.Activities;
+using Oblatix.ManicTime.Plugins.Groups;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.DayStartShifting;
+using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
 {

@@ -24,5 +24,7 @@ public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
 		services.AddSingleton<GoogleCalendarActivityFetcher>();
 		services.AddSingleton<GoogleCalendarDayViewLoader>();
 		services.AddSingleton<GoogleCalendarImporter>();
+		// The wizard view model is transient, a fresh one for each add-timeline dialog.
+		services.AddTransient<Wizard.AddGoogleCalendarTimelineViewModel>();
 	}
 }

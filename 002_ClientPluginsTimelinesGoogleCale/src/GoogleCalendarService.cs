@@ -6,14 +6,14 @@ using System.Collections.ObjectModel;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Media;
-using Oblatix.CyveTor.Common;
-using Oblatix.CyveTor.Shared.Helpers;
+using Oblatix.ManicTime.Common;
+using Oblatix.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Calendar.v3;
 using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Services;
 using Google.Apis.Util.Store;
-using CyveTor.GoogleCalendar;
+using ManicTime.GoogleCalendar;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 
 namespace ClientPlugins.Timelines.GoogleCalendar

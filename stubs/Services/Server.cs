@@ -1,4 +1,5 @@
-// Stand-in server for the remote services the parts call and that can't be had here. Each service
+// Stand-in server for the remote services the parts call and that can't be had here (the host's
+// tag lists, Google Calendar v3). Each service
 // answers from its section of the JSON data file given at start.
 using System.Security.Cryptography;
 using System.Text;
@@ -16,7 +17,60 @@ public static class Server
         var app = builder.Build();
         var data = JsonNode.Parse(File.ReadAllText(dataFile))!.AsObject();
         MapTags(app, data["tags"]?.AsObject() ?? new JsonObject());
+        MapGoogleCalendar(app, data["google"]?.AsObject() ?? new JsonObject());
         return app;
+    }
+
+    private static bool IsBearer(HttpContext context, JsonNode token) =>
+        token != null && context.Request.Headers.Authorization.ToString() == "Bearer " + token.GetValue<string>();
+
+    private static IResult Unauthorized() =>
+        Results.Json(new { error = new { code = 401, message = "Invalid Credentials" } }, statusCode: StatusCodes.Status401Unauthorized);
+
+    /// <summary>One page of the items: pageSize of them from the page token (an index) on, and the next token.</summary>
+    private static JsonObject Page(IEnumerable<JsonNode> items, string pageToken, int pageSize)
+    {
+        var all = items.ToArray();
+        var start = int.TryParse(pageToken, out var index) ? index : 0;
+        var page = new JsonObject { ["items"] = new JsonArray(all.Skip(start).Take(pageSize).Select(i => i.DeepClone()).ToArray()) };
+        if (start + pageSize < all.Length)
+            page["nextPageToken"] = (start + pageSize).ToString();
+        return page;
+    }
+
+    private static DateTimeOffset EventTime(JsonNode time) =>
+        DateTimeOffset.Parse((time?["dateTime"] ?? time?["date"])!.GetValue<string>(), System.Globalization.CultureInfo.InvariantCulture);
+
+    /// <summary>
+    /// Google Calendar v3: the calendar list, the colours and a calendar's events between timeMin
+    /// and timeMax, each page of "pageSize" items, for the bearer token of the data file.
+    /// </summary>
+    private static void MapGoogleCalendar(WebApplication app, JsonObject google)
+    {
+        var calendars = google["calendars"]?.AsArray() ?? new JsonArray();
+        var pageSize = google["pageSize"]?.GetValue<int>() ?? 100;
+        app.MapGet("/calendar/v3/users/me/calendarList", (HttpContext context, string? pageToken) =>
+        {
+            if (!IsBearer(context, google["token"]))
+                return Unauthorized();
+            var entries = calendars.Select(c => { var entry = c!.DeepClone().AsObject(); entry.Remove("events"); return (JsonNode)entry; });
+            return Results.Text(Page(entries, pageToken, pageSize).ToJsonString(), "application/json");
+        });
+        app.MapGet("/calendar/v3/colors", (HttpContext context) =>
+            IsBearer(context, google["token"])
+                ? Results.Text(new JsonObject { ["calendar"] = google["colors"]?.DeepClone() ?? new JsonObject(), ["event"] = new JsonObject() }.ToJsonString(), "application/json")
+                : Unauthorized());
+        app.MapGet("/calendar/v3/calendars/{calendarId}/events", (HttpContext context, string calendarId, DateTimeOffset? timeMin, DateTimeOffset? timeMax, string? pageToken) =>
+        {
+            if (!IsBearer(context, google["token"]))
+                return Unauthorized();
+            var calendar = calendars.FirstOrDefault(c => c?["id"]?.GetValue<string>() == calendarId);
+            if (calendar == null)
+                return Results.Json(new { error = new { code = 404, message = "Not Found" } }, statusCode: StatusCodes.Status404NotFound);
+            var events = (calendar["events"]?.AsArray() ?? new JsonArray())
+                .Where(e => (timeMin == null || EventTime(e!["end"]) > timeMin) && (timeMax == null || EventTime(e!["start"]) < timeMax));
+            return Results.Text(Page(events!, pageToken, pageSize).ToJsonString(), "application/json");
+        });
     }
 
     /// <summary>

@@ -1,11 +1,6 @@
 using System.Windows.Controls;
 using Oblatix.ManicTime.Client.Main.Views;
 using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Plugins.Base.Auth.Google;
-using Oblatix.ManicTime.Plugins.Base.Auth.Google.Wizard;
-using Oblatix.ManicTime.Plugins.Base.Auth.Google.Wizard.Clients;
-using Oblatix.ManicTime.Plugins.Base.Auth.Google.Wizard.Models;
-using Oblatix.ManicTime.Plugins.Base.Auth.Google.Wizard.Views;
 using Oblatix.ManicTime.Plugins.Timelines;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard

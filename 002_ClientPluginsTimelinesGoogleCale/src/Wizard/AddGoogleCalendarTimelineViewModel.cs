@@ -241,9 +241,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 if (_credential == null)
                     return false;
 
-                timeline = (GoogleCalendarTimeline)_timelineFactory.Create(GoogleCalendarDI.TimelineSourceName, "");
+                timeline = (GoogleCalendarTimeline)_timelineFactory.Create(GoogleCalendarPlugin.SourceTypeName, "");
                 timeline.TimelineKey = _userId;
-                timeline.SourceTypeName = GoogleCalendarDI.TimelineSourceName;
+                timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
                 timeline.SourceAddress = "";
             }
             else
