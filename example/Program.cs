@@ -40,6 +40,7 @@ foreach (var part in new[]
              typeof(Plugins.AutoDeskInventor.InventorRetriever), typeof(Plugins.CustomTitle.CustomTitlePlugin),
              typeof(Plugins.Socket.SocketDocumentRetreiver), typeof(ServerTagSource),
              typeof(ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarPlugin), typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarPlugin),
+             typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPlugin),
          })
     host.Load(part.Assembly);
 host.Start();

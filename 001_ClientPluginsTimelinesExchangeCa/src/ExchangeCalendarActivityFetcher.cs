@@ -1,4 +1,3 @@
-using Oblatix.ManicTime.Client.Clients;
 using Oblatix.ManicTime.Client.Plugins;
 using Oblatix.ManicTime.Common.Servers.Repositories;
 using Oblatix.ManicTime.Plugins;
@@ -6,7 +5,6 @@ using Oblatix.ManicTime.Plugins.Activities;
 using Oblatix.ManicTime.Plugins.Groups;
 using Oblatix.ManicTime.Plugins.Timelines;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.ManicTimeGrammar;
 using ManicTime.Office365Calendar;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using Oblatix.ManicTime.Client.ClientModels;
 using Oblatix.ManicTime.Client.Plugins;
 using Oblatix.ManicTime.Client.Views.DayView;
 using Oblatix.ManicTime.Common.Servers.Repositories;
@@ -8,8 +7,9 @@ using Oblatix.ManicTime.Plugins.Folders;
 using Oblatix.ManicTime.Plugins.Groups;
 using Oblatix.ManicTime.Plugins.Timelines;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.DayStartShifting;
 using Oblatix.ManicTime.Shared.Helpers;
-using ManicTime.Api;
+using Oblatix.ManicTime.Shared.Logging;
 using ManicTime.Office365Calendar;
 using System;
 using System.Collections.Generic;
@@ -42,11 +42,29 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {            
             ThreadHelper.QueueUserWorkItem(() =>
             {
-                // A new dictionary is built on every call, so the callback owns it and no state is
-                // shared between loads.
-                var dayViewLoadResults = new Dictionary<Timeline, DayViewLoadResult>();
-                // A null exception means success. The timestamps and time range are not read here.
-                onLoadComplete.Invoke(dayViewLoadResults, null);
+                var dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
+                foreach (var timeline in timelinesWithTimestamps.Keys)
+                {
+                    // A new dictionary is built for each timeline, so the callback owns it; a null
+                    // exception means success, and a failing timeline is reported with a null
+                    // result and its exception without stopping the others.
+                    var dayViewLoadResults = new Dictionary<Timeline, DayViewLoadResult>();
+                    Exception error = null;
+                    try
+                    {
+                        var activities = ExchangeCalendarActivityFetcher.Import((ExchangeCalendarTimeline)timeline,
+                            () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline),
+                            fromLocalTime, toLocalTime, credentials, office365CalenderService, iIpe, dayStartShift);
+                        dayViewLoadResults[timeline] = new DayViewLoadResult(activities, new Folder[0], null);
+                    }
+                    catch (Exception exception)
+                    {
+                        ApplicationLog.WriteError(exception);
+                        dayViewLoadResults[timeline] = null;
+                        error = exception;
+                    }
+                    onLoadComplete.Invoke(dayViewLoadResults, error);
+                }
             });
         }
     }

@@ -1,13 +1,12 @@
-using Oblatix.CyveTor.Client;
-using Oblatix.CyveTor.Client.ActivityTimelines;
-using Oblatix.CyveTor.Client.Views;
-using Oblatix.CyveTor.Client.Views.DayView;
-using Oblatix.CyveTor.Common;
-using Oblatix.CyveTor.Plugins;
-using Oblatix.CyveTor.Plugins.Activities;
-using Oblatix.CyveTor.Plugins.Timelines;
-using Oblatix.CyveTor.Shared.Plugins;
-using Oblatix.CyveTor.Shared.Plugins.ServiceProviders.Manager;
+using Oblatix.ManicTime.Client;
+using Oblatix.ManicTime.Client.Views;
+using Oblatix.ManicTime.Client.Views.DayView;
+using Oblatix.ManicTime.Common;
+using Oblatix.ManicTime.Plugins;
+using Oblatix.ManicTime.Plugins.Activities;
+using Oblatix.ManicTime.Plugins.Timelines;
+using Oblatix.ManicTime.Shared.Plugins;
+using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using System;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 

@@ -1,6 +1,6 @@
-using CyveTor.Office365Calendar;
+using ManicTime.Office365Calendar;
 using Microsoft.Extensions.DependencyInjection;
-using CyveTor;
+using ManicTime;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar;
 

@@ -1,6 +1,6 @@
-using Oblatix.CyveTor.Plugins;
-using Oblatix.CyveTor.Plugins.Timelines;
-using Oblatix.CyveTor.Shared.Plugins;
+using Oblatix.ManicTime.Plugins;
+using Oblatix.ManicTime.Plugins.Timelines;
+using Oblatix.ManicTime.Shared.Plugins;
 using System;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar;

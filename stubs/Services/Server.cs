@@ -1,5 +1,5 @@
 // Stand-in server for the remote services the parts call and that can't be had here (the host's
-// tag lists, Google Calendar v3). Each service
+// tag lists, Google Calendar v3, Microsoft Graph calendar view). Each service
 // answers from its section of the JSON data file given at start.
 using System.Security.Cryptography;
 using System.Text;
@@ -18,7 +18,47 @@ public static class Server
         var data = JsonNode.Parse(File.ReadAllText(dataFile))!.AsObject();
         MapTags(app, data["tags"]?.AsObject() ?? new JsonObject());
         MapGoogleCalendar(app, data["google"]?.AsObject() ?? new JsonObject());
+        MapGraphCalendar(app, data["graph"]?.AsObject() ?? new JsonObject());
         return app;
+    }
+
+    /// <summary>
+    /// Microsoft Graph: the mailbox time zone and the calendar view between startDateTime and
+    /// endDateTime, times given in the zone the Prefer header asks for (else UTC), each page of
+    /// "pageSize" events, for the bearer token of the data file.
+    /// </summary>
+    private static void MapGraphCalendar(WebApplication app, JsonObject graph)
+    {
+        var pageSize = graph["pageSize"]?.GetValue<int>() ?? 100;
+        app.MapGet("/v1.0/me/mailboxSettings/timeZone", (HttpContext context) =>
+            IsBearer(context, graph["token"]) ? Results.Json(new { value = graph["timeZone"]?.GetValue<string>() }) : Unauthorized());
+        app.MapGet("/v1.0/me/calendarView", (HttpContext context, DateTimeOffset startDateTime, DateTimeOffset endDateTime) =>
+        {
+            if (!IsBearer(context, graph["token"]))
+                return Unauthorized();
+            var prefer = System.Text.RegularExpressions.Regex.Match(context.Request.Headers["Prefer"].ToString(), "outlook.timezone=\"([^\"]+)\"");
+            var zone = prefer.Success ? TimeZoneInfo.FindSystemTimeZoneById(prefer.Groups[1].Value) : TimeZoneInfo.Utc;
+            var events = (graph["events"]?.AsArray() ?? new JsonArray()).Select(e =>
+            {
+                var item = e!.DeepClone().AsObject();
+                var allDay = item["isAllDay"]?.GetValue<bool>() ?? false;
+                foreach (var edge in new[] { "start", "end" })
+                {
+                    var time = DateTime.Parse(item[edge]!["dateTime"]!.GetValue<string>(), System.Globalization.CultureInfo.InvariantCulture);
+                    var itsZone = TimeZoneInfo.FindSystemTimeZoneById(item[edge]!["timeZone"]!.GetValue<string>());
+                    var inZone = allDay ? time : TimeZoneInfo.ConvertTime(time, itsZone, zone);
+                    item[edge] = new JsonObject { ["dateTime"] = inZone.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff"), ["timeZone"] = prefer.Success ? prefer.Groups[1].Value : "UTC" };
+                    item["_" + edge] = new DateTimeOffset(inZone, zone.GetUtcOffset(inZone)).ToUniversalTime().ToString("o");
+                }
+                return item;
+            }).Where(e => DateTimeOffset.Parse(e["_end"]!.GetValue<string>()) > startDateTime && DateTimeOffset.Parse(e["_start"]!.GetValue<string>()) < endDateTime)
+              .Select(e => { e.Remove("_start"); e.Remove("_end"); return (JsonNode)e; }).ToArray();
+            var skip = int.TryParse(context.Request.Query["$skip"], out var n) ? n : 0;
+            var page = new JsonObject { ["value"] = new JsonArray(events.Skip(skip).Take(pageSize).ToArray()) };
+            if (skip + pageSize < events.Length)
+                page["@odata.nextLink"] = $"{context.Request.Scheme}://{context.Request.Host}{context.Request.Path}?startDateTime={Uri.EscapeDataString(startDateTime.ToString("o"))}&endDateTime={Uri.EscapeDataString(endDateTime.ToString("o"))}&$skip={skip + pageSize}";
+            return Results.Text(page.ToJsonString(), "application/json");
+        });
     }
 
     private static bool IsBearer(HttpContext context, JsonNode token) =>

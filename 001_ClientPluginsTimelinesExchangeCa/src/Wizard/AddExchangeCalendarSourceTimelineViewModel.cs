@@ -15,10 +15,8 @@ using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.Serialization;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
-using ManicTime.WebApi.Messages;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 {
