@@ -11,10 +11,10 @@ public sealed class StandInServer : IDisposable
     private readonly WebApplication _app;
     private readonly string _dataFile = Path.GetTempFileName();
 
-    public StandInServer(string json, string url = "http://127.0.0.1:0")
+    public StandInServer(string json, string url = "http://127.0.0.1:0", params string[] args)
     {
         File.WriteAllText(_dataFile, json);
-        _app = StandInServices.Server.Build(_dataFile, new[] { "--urls", url });
+        _app = StandInServices.Server.Build(_dataFile, new[] { "--urls", url }.Concat(args).ToArray());
         _app.StartAsync().Wait();
         Url = _app.Urls.First();
     }

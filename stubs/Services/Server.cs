@@ -1,10 +1,11 @@
 // Stand-in server for the remote services the parts call and that can't be had here (the host's
-// tag lists, Google Calendar v3, Microsoft Graph calendar view). Each service
+// tag lists, Google Calendar v3, Microsoft Graph calendar view, Exchange Web Services FindItem). Each service
 // answers from its section of the JSON data file given at start.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Xml.Linq;
 
 namespace StandInServices;
 
@@ -19,6 +20,7 @@ public static class Server
         MapTags(app, data["tags"]?.AsObject() ?? new JsonObject());
         MapGoogleCalendar(app, data["google"]?.AsObject() ?? new JsonObject());
         MapGraphCalendar(app, data["graph"]?.AsObject() ?? new JsonObject());
+        MapExchangeWebServices(app, data["ews"]?.AsObject() ?? new JsonObject());
         return app;
     }
 
@@ -58,6 +60,70 @@ public static class Server
             if (skip + pageSize < events.Length)
                 page["@odata.nextLink"] = $"{context.Request.Scheme}://{context.Request.Host}{context.Request.Path}?startDateTime={Uri.EscapeDataString(startDateTime.ToString("o"))}&endDateTime={Uri.EscapeDataString(endDateTime.ToString("o"))}&$skip={skip + pageSize}";
             return Results.Text(page.ToJsonString(), "application/json");
+        });
+    }
+
+    private static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
+    private static readonly XNamespace EwsMessages = "http://schemas.microsoft.com/exchange/services/2006/messages";
+    private static readonly XNamespace EwsTypes = "http://schemas.microsoft.com/exchange/services/2006/types";
+
+    /// <summary>
+    /// Exchange Web Services FindItem with a CalendarView, for an account of the data file (Basic
+    /// authentication): the calendar items of the account's mailbox that overlap the view's range,
+    /// at most MaxEntriesReturned; an account without a mailbox gets an error response.
+    /// </summary>
+    private static void MapExchangeWebServices(WebApplication app, JsonObject ews)
+    {
+        app.MapPost("/EWS/Exchange.asmx", async (HttpContext context) =>
+        {
+            var account = (ews["accounts"]?.AsArray() ?? new JsonArray()).FirstOrDefault(a =>
+                context.Request.Headers.Authorization.ToString() == "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(
+                    a!["userName"]!.GetValue<string>() + ":" + a["password"]!.GetValue<string>())));
+            if (account == null)
+            {
+                context.Response.Headers.WWWAuthenticate = "Basic realm=\"webmail\"";
+                return Results.StatusCode(StatusCodes.Status401Unauthorized);
+            }
+            var request = await XDocument.LoadAsync(context.Request.Body, LoadOptions.None, context.RequestAborted);
+            var view = request.Descendants(EwsMessages + "FindItem").Elements(EwsMessages + "CalendarView").Single();
+            var styles = System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal;
+            var viewStart = DateTimeOffset.Parse(view.Attribute("StartDate")!.Value, System.Globalization.CultureInfo.InvariantCulture, styles);
+            var viewEnd = DateTimeOffset.Parse(view.Attribute("EndDate")!.Value, System.Globalization.CultureInfo.InvariantCulture, styles);
+            var max = int.TryParse(view.Attribute("MaxEntriesReturned")?.Value, out var m) ? m : int.MaxValue;
+
+            var message = new XElement(EwsMessages + "FindItemResponseMessage");
+            var mailbox = ews["mailboxes"]?[account["userName"]!.GetValue<string>()]?.AsArray();
+            if (mailbox == null)
+            {
+                message.Add(new XAttribute("ResponseClass", "Error"),
+                    new XElement(EwsMessages + "MessageText", "The SMTP address has no mailbox associated with it."),
+                    new XElement(EwsMessages + "ResponseCode", "ErrorNonExistentMailbox"));
+            }
+            else
+            {
+                var items = mailbox.Where(i => DateTimeOffset.Parse(i!["end"]!.GetValue<string>()) > viewStart && DateTimeOffset.Parse(i["start"]!.GetValue<string>()) < viewEnd).ToArray();
+                message.Add(new XAttribute("ResponseClass", "Success"),
+                    new XElement(EwsMessages + "ResponseCode", "NoError"),
+                    new XElement(EwsMessages + "RootFolder",
+                        new XAttribute("TotalItemsInView", items.Length),
+                        new XAttribute("IncludesLastItemInRange", items.Length <= max),
+                        new XElement(EwsTypes + "Items", items.Take(max).Select(i => new XElement(EwsTypes + "CalendarItem",
+                            new XElement(EwsTypes + "ItemId", new XAttribute("Id", i!["id"]!.GetValue<string>()), new XAttribute("ChangeKey", "1")),
+                            new XElement(EwsTypes + "Subject", i["subject"]?.GetValue<string>()),
+                            new XElement(EwsTypes + "Categories", (i["categories"]?.AsArray() ?? new JsonArray()).Select(c => new XElement(EwsTypes + "String", c!.GetValue<string>()))),
+                            new XElement(EwsTypes + "Start", DateTimeOffset.Parse(i["start"]!.GetValue<string>()).UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'")),
+                            new XElement(EwsTypes + "End", DateTimeOffset.Parse(i["end"]!.GetValue<string>()).UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'")),
+                            new XElement(EwsTypes + "IsAllDayEvent", (i["isAllDay"]?.GetValue<bool>() ?? false) ? "true" : "false"),
+                            new XElement(EwsTypes + "Location", i["location"]?.GetValue<string>() ?? ""))))));
+            }
+            var response = new XDocument(new XElement(Soap + "Envelope",
+                new XAttribute(XNamespace.Xmlns + "s", Soap.NamespaceName),
+                new XElement(Soap + "Body",
+                    new XElement(EwsMessages + "FindItemResponse",
+                        new XAttribute(XNamespace.Xmlns + "m", EwsMessages.NamespaceName),
+                        new XAttribute(XNamespace.Xmlns + "t", EwsTypes.NamespaceName),
+                        new XElement(EwsMessages + "ResponseMessages", message)))));
+            return Results.Text(response.ToString(SaveOptions.DisableFormatting), "text/xml; charset=utf-8");
         });
     }
 

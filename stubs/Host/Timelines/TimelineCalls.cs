@@ -33,7 +33,7 @@ namespace HostStandIn
                 else if (property.Name == "TimelineKey")
                     timeline.TimelineKey = property.Value.GetString();
                 else
-                    timeline.Properties[property.Name] = property.Value.Clone();
+                    timeline.Properties[property.Name] = property.Value.ValueKind == JsonValueKind.String ? property.Value.GetString() : property.Value.Clone();
             }
             return timeline;
         }
