@@ -148,8 +148,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         private System.Windows.Media.Color ToWindowsColor(int argb)
         {
             var col = System.Drawing.Color.FromArgb(argb);
-            // Copies all four channels, alpha included, so a colour without an alpha byte comes
-            // out fully transparent rather than opaque.
+            // Copies all four channels, alpha included.
             return System.Windows.Media.Color.FromArgb(col.A, col.R, col.G, col.B);
         }
     }

@@ -86,7 +86,7 @@ namespace ManicTime.GoogleCalendar
             var background = calendar?.ColorId != null && colors != null && colors.TryGetValue(calendar.ColorId, out definition)
                 ? definition.Background
                 : calendar?.BackgroundColor;
-            return background == null ? 0 : unchecked((int)0xFF000000) | background.ToArgb();
+            return background == null ? 0 : background.ToArgb();
         }
 
         private static CalendarEvent ToCalendarEvent(Event item)
