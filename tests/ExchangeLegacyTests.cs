@@ -23,7 +23,7 @@ public sealed class ExchangeLegacyTests : IDisposable
     public ExchangeLegacyTests()
     {
         var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "Plugins.sln")))
+        while (!File.Exists(Path.Combine(root, "Plugins.slnx")))
             root = Path.GetDirectoryName(root);
         var certificate = Path.Combine(root, "stubs", "Services", "certs", "webmail.northwind.example");
         _server = new StandInServer(JsonSerializer.Serialize(new
