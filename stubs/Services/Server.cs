@@ -40,21 +40,21 @@ public static class Server
                 return Unauthorized();
             var prefer = System.Text.RegularExpressions.Regex.Match(context.Request.Headers["Prefer"].ToString(), "outlook.timezone=\"([^\"]+)\"");
             var zone = prefer.Success ? TimeZoneInfo.FindSystemTimeZoneById(prefer.Groups[1].Value) : TimeZoneInfo.Utc;
-            var events = (graph["events"]?.AsArray() ?? new JsonArray()).Select(e =>
+            // Rewrites the item's start or end in the asked zone (an all-day time stays as it is)
+            // and gives that instant.
+            DateTimeOffset InZone(JsonObject item, string edge)
             {
-                var item = e!.DeepClone().AsObject();
-                var allDay = item["isAllDay"]?.GetValue<bool>() ?? false;
-                foreach (var edge in new[] { "start", "end" })
-                {
-                    var time = DateTime.Parse(item[edge]!["dateTime"]!.GetValue<string>(), System.Globalization.CultureInfo.InvariantCulture);
-                    var itsZone = TimeZoneInfo.FindSystemTimeZoneById(item[edge]!["timeZone"]!.GetValue<string>());
-                    var inZone = allDay ? time : TimeZoneInfo.ConvertTime(time, itsZone, zone);
-                    item[edge] = new JsonObject { ["dateTime"] = inZone.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff"), ["timeZone"] = prefer.Success ? prefer.Groups[1].Value : "UTC" };
-                    item["_" + edge] = new DateTimeOffset(inZone, zone.GetUtcOffset(inZone)).ToUniversalTime().ToString("o");
-                }
-                return item;
-            }).Where(e => DateTimeOffset.Parse(e["_end"]!.GetValue<string>()) > startDateTime && DateTimeOffset.Parse(e["_start"]!.GetValue<string>()) < endDateTime)
-              .Select(e => { e.Remove("_start"); e.Remove("_end"); return (JsonNode)e; }).ToArray();
+                var time = DateTime.Parse(item[edge]!["dateTime"]!.GetValue<string>(), System.Globalization.CultureInfo.InvariantCulture);
+                var itsZone = TimeZoneInfo.FindSystemTimeZoneById(item[edge]!["timeZone"]!.GetValue<string>());
+                var inZone = (item["isAllDay"]?.GetValue<bool>() ?? false) ? time : TimeZoneInfo.ConvertTime(time, itsZone, zone);
+                item[edge] = new JsonObject { ["dateTime"] = inZone.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff"), ["timeZone"] = prefer.Success ? prefer.Groups[1].Value : "UTC" };
+                return new DateTimeOffset(inZone, zone.GetUtcOffset(inZone));
+            }
+            var events = (graph["events"]?.AsArray() ?? new JsonArray())
+                .Select(e => e!.DeepClone().AsObject())
+                .Select(item => (Item: item, Start: InZone(item, "start"), End: InZone(item, "end")))
+                .Where(e => e.End > startDateTime && e.Start < endDateTime)
+                .Select(e => (JsonNode)e.Item).ToArray();
             var skip = int.TryParse(context.Request.Query["$skip"], out var n) ? n : 0;
             var page = new JsonObject { ["value"] = new JsonArray(events.Skip(skip).Take(pageSize).ToArray()) };
             if (skip + pageSize < events.Length)

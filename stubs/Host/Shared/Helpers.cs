@@ -41,10 +41,7 @@ namespace Oblatix.ManicTime.Shared.Helpers
                 action(item);
         }
     }
-}
 
-namespace Oblatix.ManicTime.Shared.Helpers
-{
     public static class UriParserHelper
     {
         /// <summary>An absolute URI, or null when the text is not one.</summary>
