@@ -38,6 +38,7 @@ public sealed class ExchangeLegacyTests : IDisposable
                         new { id = "1", subject = "Budget", location = "Board room", categories = new[] { "Finance", "Q4" }, start = "2026-12-14T09:00:00Z", end = "2026-12-14T10:00:00Z", isAllDay = false },
                         new { id = "2", subject = "Holiday", start = "2026-12-14T00:00:00Z", end = "2026-12-15T00:00:00Z", isAllDay = true },
                         new { id = "3", subject = "Later", start = "2026-12-20T09:00:00Z", end = "2026-12-20T10:00:00Z", isAllDay = false },
+                        new { id = "4", subject = "Next day", start = "2026-12-15T09:00:00Z", end = "2026-12-15T10:00:00Z", isAllDay = false },
                     },
                 },
             },

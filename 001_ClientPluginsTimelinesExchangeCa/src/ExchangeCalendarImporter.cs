@@ -150,6 +150,13 @@ public static class ExchangeCalendarImporter
                 continue;
             }
 
+            // Timed events of the widened fetch window that lie wholly outside the range are
+            // skipped, as the cloud path skips them.
+            if (!calendarItem.IsAllDayEvent && (calendarItem.End.ToLocalTime() <= from || calendarItem.Start.ToLocalTime() >= to))
+            {
+                continue;
+            }
+
             var activity = getNewActivity();
             activity.SourceId = calendarItem.ItemId.Id;
 
@@ -168,9 +175,7 @@ public static class ExchangeCalendarImporter
             else
             {
                 // Clamps timed events to the range: an event from 08:00 to 11:00 with from = 09:00
-                // becomes 09:00 to 11:00. Unlike the cloud path, no day-start shift is applied and
-                // nothing is skipped, so an event wholly outside the range can end up with its end
-                // before its start.
+                // becomes 09:00 to 11:00. Unlike the cloud path, no day-start shift is applied.
                 activity.StartTime = @from > calendarItem.Start.ToLocalTime() ? from : calendarItem.Start.ToLocalTime();
                 activity.EndTime = to < calendarItem.End.ToLocalTime() ? to : calendarItem.End.ToLocalTime();
             }

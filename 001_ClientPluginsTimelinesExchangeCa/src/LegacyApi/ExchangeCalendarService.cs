@@ -31,7 +31,16 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
                 MaxEntriesReturnedSpecified = true
             };
 
-            return GetCalendarItems(serviceClient, requestedCalendarView);
+            try
+            {
+                return GetCalendarItems(serviceClient, requestedCalendarView);
+            }
+            finally
+            {
+                // The reply is read in full by now; Abort releases the channel on success and on
+                // error alike, without the exception Close gives on a faulted channel.
+                serviceClient.Abort();
+            }
         }
 
 

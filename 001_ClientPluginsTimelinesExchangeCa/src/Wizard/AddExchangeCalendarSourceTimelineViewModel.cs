@@ -182,8 +182,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 UpdateInterval = sec.ToString();
 
                 var editedTimeline = (ExchangeCalendarTimeline)State.EditedTimeline;
-                // null if AccessToken not exist 
-                if (editedTimeline.AccessToken == null)
+                // A timeline holding a token makes it the shared credentials, as the import does.
+                if (editedTimeline.AccessToken != null)
                 {
                     _credentials.SetGlobalCredentialsFromTimelineOptions(editedTimeline);
                 }
