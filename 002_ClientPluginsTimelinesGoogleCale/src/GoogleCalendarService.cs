@@ -90,7 +90,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             // even for a different timelineKey, and there is no refresh.
             if (CalendarColors == null)
                 await LoadColors(timelineKey);
-            var service = await GetServices(timelineKey).ConfigureAwait(false);
+            using var service = await GetServices(timelineKey).ConfigureAwait(false);
 
             var result = await GoogleApiService.GetCalendarEventsAsync(service, from, to, calendarIds, CalendarColors).ConfigureAwait(false);
 
@@ -102,7 +102,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         /// </summary>
         public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
         {
-            var service = await GetServices(timelineKey).ConfigureAwait(false);
+            using var service = await GetServices(timelineKey).ConfigureAwait(false);
             // Items are mapped in the order the API returns them, and every item starts unchecked.
             var result = (await GoogleApiService.GetCalendarListAsync(service)).Items.Select(OnCreateCalendarListItem).ToArray();
 
@@ -112,7 +112,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
         private async Task LoadColors(string timelineKey)
         {
-            var service = await GetServices(timelineKey).ConfigureAwait(false);
+            using var service = await GetServices(timelineKey).ConfigureAwait(false);
 
             CalendarColors = await GoogleApiService.GetColorsAsync(service);
         }

@@ -140,7 +140,16 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             if (!isNewTimeline)
             {
                 Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["Title_GoogleCalendarTimeline"] : State.EditedTimeline.DisplayName;
-                await UpdateCalendarList();
+                // async void: a failed load (offline, expired token) is shown, not thrown.
+                try
+                {
+                    await UpdateCalendarList();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                    ConnectionStatusVisible = true;
+                }
             }
 
             AuthorizeCommand.CanExecute = isNewTimeline;
@@ -154,6 +163,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         {
             try
             {
+                // An earlier failed sign-in's error is cleared, so a retry can succeed; the field is
+                // set directly, since the setter would show the cleared error.
+                _error = null;
+                OnPropertyChanged("Error");
                 IsRefreshing = true;
                 ShowCancelButton = true;
                 _cancellationTokenSource = new CancellationTokenSource();
@@ -178,11 +191,12 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 _cancellationTokenSource = null;
             }
 
-            // Runs even after a cancelled or failed sign-in; any error here replaces the sign-in
-            // error.
+            // Runs only after a successful sign-in, since loading the list signs in again, with no
+            // way to cancel; any error here is shown.
             try
             {
-                await UpdateCalendarList();
+                if (_credential != null)
+                    await UpdateCalendarList();
             } 
             catch (Exception ex)
             {
@@ -256,8 +270,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             timeline.UpdateInterval = TimeSpan.FromMinutes(1);
 
             // CalendarList is only filled after a list load; for a new timeline that happens in
-            // Authorize.
-            var checkedCalendars = CalendarList.Where(a => a.IsChecked).ToArray();
+            // Authorize. With no list loaded, no calendar is checked.
+            var checkedCalendars = (CalendarList ?? new GoogleCalendarListItem[0]).Where(a => a.IsChecked).ToArray();
             if (!checkedCalendars.Any())
             {
                 // The message is a translation key, not display text.
