@@ -24,7 +24,7 @@ public class CustomTitleTests
         using var host = Host();
         File.WriteAllText(LocalRules(host), "; comment\tline" + Nl + "editor\t(\\w+) - Editor" + Nl + "no tab here" + Nl
             + "viewer\tView: (.+)\t\\[(.+)\\]\t  \t\t" + Nl
-            + "cad\t(\\w+)\\.dwg\t(\\w+)\\.dwg.*\tProject $1\t\tC:\\cad\\$1.dwg" + Nl);
+            + "cad\t(\\w+)\\.dwg\t(\\w+)\\.dwg.*\tProject $1\tC:\\cad\\$1.dwg" + Nl);
         File.WriteAllText(CommonRules(host), "editor\t(\\w+) - Editor\t\tcommon" + Nl);
         host.Start();
 

@@ -147,13 +147,17 @@ namespace Plugins.CustomTitle
 
 		private void OnFileChanged(object sender, FileSystemEventArgs e)
 		{
+			bool changed;
 			lock (syncRoot)
 			{
 				// Paths compare case-insensitively; events arriving after Stop are dropped.
-				if (fileWatcher != null && string.Compare(e.FullPath, filePath, StringComparison.CurrentCultureIgnoreCase) == 0)
-				{
-					RaiseChanged();
-				}
+				changed = fileWatcher != null && string.Compare(e.FullPath, filePath, StringComparison.CurrentCultureIgnoreCase) == 0;
+			}
+			// Raised outside the lock: a handler that takes its own lock while another thread holds
+			// that lock and calls Stop would otherwise deadlock.
+			if (changed)
+			{
+				RaiseChanged();
 			}
 		}
 

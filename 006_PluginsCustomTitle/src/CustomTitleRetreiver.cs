@@ -283,7 +283,7 @@ namespace Plugins.CustomTitle
 							TitlePattern = parts[1].Trim(),
 							NamePattern = GetRulePart(parts, 2),
 							GroupReplacement = GetRulePart(parts, 3),
-							NameReplacement = GetRulePart(parts, 5)
+							NameReplacement = GetRulePart(parts, 4)
 						};
 					})
 					.ToArray();

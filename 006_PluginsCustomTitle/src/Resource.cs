@@ -17,8 +17,7 @@ namespace Plugins.CustomTitle
 			"; 2: window title pattern (required, regular expression); its first non-empty group is the document group",
 			"; 3: document name pattern (optional); its first non-empty group is the document name, else the group is used",
 			"; 4: document group replacement (optional): the title with each match of column 2 replaced by this",
-			"; 5: not used",
-			"; 6: document name replacement (optional): the title with each match of column 3 replaced by this",
+			"; 5: document name replacement (optional): the title with each match of column 3 replaced by this",
 			"");
 	}
 }
