@@ -72,6 +72,7 @@ public static class OutlookCalendarImporter
                     group.DisplayKey = group.DisplayName;
                     ((TimelineEntity)group).SourceId = group.DisplayName;
                     groups.Add(group);
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(oCat);
                 }
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(oCats);
             }
@@ -189,6 +190,7 @@ public static class OutlookCalendarImporter
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(occurrences);
                     occurrences = restrictedItems.GetType().InvokeMember("GetNext", System.Reflection.BindingFlags.InvokeMethod, null, restrictedItems, null);
                 }
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(restrictedItems);
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(inboxCalendarItems);
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(inboxCalendarFolder);
             }
