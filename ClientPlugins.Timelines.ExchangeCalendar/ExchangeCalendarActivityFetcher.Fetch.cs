@@ -23,7 +23,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 activities.AddRange(Import(exchangeCalendarTimeline, createGroup, createActivity,
                     currentDate.AsStartDateTime(dayStartShift), (currentDate + 1).AsStartDateTime(dayStartShift),
-                    credentials, office365CalenderService, iIpe, dayStartShift));
+                    credentials, office365CalenderService, ipe, dayStartShift));
             }
             return activities;
         }

@@ -17,15 +17,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly ITimelineEntityFactory timelineEntityFactory;
         private readonly Office365Credentials credentials;
         private readonly Office365CalendarService office365CalenderService;
-        private readonly IPE iIpe;
+        private readonly IPE ipe;
         private readonly GlobalAppSettings globalAppSettings;
 
-        public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+        public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE ipe, GlobalAppSettings globalAppSettings)
         {
             this.timelineEntityFactory = timelineEntityFactory;
             this.credentials = credentials;
             this.office365CalenderService = office365CalenderService;
-            this.iIpe = iIpe;
+            this.ipe = ipe;
             this.globalAppSettings = globalAppSettings;
         }
 
@@ -40,12 +40,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // fetch belongs to it.
             Func<Group> createGroup = () => timelineEntityFactory.Create<Group>(timeline);
             Func<Activity> createActivity = () => timelineEntityFactory.Create<Activity>(timeline);
-            var iActivities = Fetch(timeline, startDate, endDate, createGroup, createActivity);
+            var activities = Fetch(timeline, startDate, endDate, createGroup, createActivity);
             // OrderBy reads the whole Fetch result before yielding the first item. Activities with
             // equal end times keep the order Fetch returned them in.
-            foreach (var iActivity in iActivities.OrderBy(a => a.EndTime))
+            foreach (var activity in activities.OrderBy(a => a.EndTime))
             {
-                yield return iActivity;
+                yield return activity;
             }
         }
     }

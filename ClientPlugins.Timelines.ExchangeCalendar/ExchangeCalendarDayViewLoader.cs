@@ -21,15 +21,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly ITimelineEntityFactory timelineEntityFactory;
         private readonly Office365Credentials credentials;
         private readonly Office365CalendarService office365CalenderService;
-        private readonly IPE iIpe;
+        private readonly IPE ipe;
         private readonly GlobalAppSettings globalAppSettings;
 
-        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE ipe, GlobalAppSettings globalAppSettings)
         {
             this.timelineEntityFactory = timelineEntityFactory;
             this.credentials = credentials;
             this.office365CalenderService = office365CalenderService;
-            this.iIpe = iIpe;
+            this.ipe = ipe;
             this.globalAppSettings = globalAppSettings;
         }
 
@@ -54,7 +54,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     {
                         var activities = ExchangeCalendarActivityFetcher.Import((ExchangeCalendarTimeline)timeline,
                             () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline),
-                            fromLocalTime, toLocalTime, credentials, office365CalenderService, iIpe, dayStartShift);
+                            fromLocalTime, toLocalTime, credentials, office365CalenderService, ipe, dayStartShift);
                         dayViewLoadResults[timeline] = new DayViewLoadResult(activities, new Folder[0], null);
                     }
                     catch (Exception exception)

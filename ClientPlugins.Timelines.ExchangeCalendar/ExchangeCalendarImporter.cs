@@ -99,7 +99,7 @@ public static class ExchangeCalendarImporter
             // out when empty.
             activity.DisplayName = calendarItem.Subject
                                    + (string.IsNullOrEmpty(calendarItem.Location?.DisplayName) ? "" : $" ({calendarItem.Location.DisplayName})")
-                                   + (calendarItem.Categories != null && calendarItem.Categories.Count > 0 ? $" [{string.Join(", ", (List<object>)calendarItem.Categories)}]" : "");
+                                   + (calendarItem.Categories != null && calendarItem.Categories.Count > 0 ? $" [{string.Join(", ", calendarItem.Categories)}]" : "");
 
             var name = calendarItem.Subject;
 
@@ -176,7 +176,7 @@ public static class ExchangeCalendarImporter
             {
                 // Clamps timed events to the range: an event from 08:00 to 11:00 with from = 09:00
                 // becomes 09:00 to 11:00. Unlike the cloud path, no day-start shift is applied.
-                activity.StartTime = @from > calendarItem.Start.ToLocalTime() ? from : calendarItem.Start.ToLocalTime();
+                activity.StartTime = from > calendarItem.Start.ToLocalTime() ? from : calendarItem.Start.ToLocalTime();
                 activity.EndTime = to < calendarItem.End.ToLocalTime() ? to : calendarItem.End.ToLocalTime();
             }
 

@@ -24,7 +24,7 @@ public class ExchangeCalendarPlugin
     public ExchangeCalendarPlugin(ITranslator translator, ITimelineTypeRegistry timelineTypeRegistry, ISourceTypeRegistry sourceTypeRegistry, PluginContext pluginContext, ExchangeCalendarDayViewLoader loader, Func<AddExchangeCalendarSourceTimelineViewModel> createAddExchangeCalendarSourceTimelineViewModel, ExchangeCalendarActivityFetcher exchangeCalendarActivityFetcher)
     {
         // Multiple instances are allowed, so a user can add more than one calendar timeline.
-        var timelineType = new TimelineType(pluginContext.Spec, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => translator.GetTranslation("CyveTor.Plugin.ExchangeCalendar.Name"))
+        var timelineType = new TimelineType(pluginContext.Spec, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => translator.GetTranslation(pluginNameResourceKey))
             .WithAllowMultipleInstances();
 
         timelineTypeRegistry.RegisterTimeline(timelineType);

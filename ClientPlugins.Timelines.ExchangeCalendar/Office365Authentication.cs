@@ -39,7 +39,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             AuthenticationResult authResult = await publicClientApplication.AcquireTokenInteractive(AuthenticationConstants.GraphScopes)
                 .ExecuteAsync();
 
-            _globalCredentials.SetGlobalCredentials(authResult, _serializedTokenCache, "MsalV3");
+            _globalCredentials.SetGlobalCredentials(authResult, _serializedTokenCache, CacheFormat);
         }
 
         public async Task RefreshTokenSilentlyAsync(bool shouldAuthenticate)
@@ -64,17 +64,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 // otherwise no accounts are found.
                 publicClientApplication.UserTokenCache.SetBeforeAccess(OnBeforeAccess);
 
-                IEnumerable<IAccount> enumerable = await publicClientApplication.GetAccountsAsync().ConfigureAwait(continueOnCapturedContext: false);
+                IEnumerable<IAccount> accounts = await publicClientApplication.GetAccountsAsync().ConfigureAwait(continueOnCapturedContext: false);
 
                 publicClientApplication.UserTokenCache.SetAfterAccess(OnAfterAccess);
 
                 // With no cached account FirstOrDefault yields null, and the silent call then
                 // throws MsalUiRequiredException, sending us to interactive sign-in.
                 var authResult = await publicClientApplication
-                    .AcquireTokenSilent(AuthenticationConstants.GraphScopes, enumerable.FirstOrDefault<IAccount>())
+                    .AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault<IAccount>())
                     .ExecuteAsync();
 
-                _globalCredentials.SetGlobalCredentials(authResult, _serializedTokenCache, "MsalV3");
+                _globalCredentials.SetGlobalCredentials(authResult, _serializedTokenCache, CacheFormat);
             }
             catch (Exception exception)
             {

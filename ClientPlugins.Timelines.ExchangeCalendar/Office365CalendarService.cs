@@ -70,7 +70,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             // A missing token cache means a silent refresh has nothing to work from, so a full
             // sign-in runs instead.
-            if (_globCredentials.SerializedTokenCache == null!)
+            if (_globCredentials.SerializedTokenCache == null)
             {
                 // Authenticate if we have no token cache available
                 await _authentication.AuthenticateAsync().ConfigureAwait(false);

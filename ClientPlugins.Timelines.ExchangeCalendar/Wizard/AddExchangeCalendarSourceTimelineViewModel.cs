@@ -141,7 +141,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             Office365Credentials credentials,
             Office365Authentication authentication,
             Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            IPE ipe,
             GlobalAppSettings globalAppSettings)
         {
             _timelineFactory = timelineFactory;
@@ -149,7 +149,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             _credentials = credentials;
             _authentication = authentication;
             _office365CalenderService = office365CalenderService;
-            _ipe = iIpe;
+            _ipe = ipe;
             _appSettings = globalAppSettings;
             Name = Translation.Current[Resources.AddExchangeFeedTitle];
             Title = Translation.Current[Resources.AddExchangeFeedTitle];
@@ -176,10 +176,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             {
                 Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current[Resources.ExchangeCalendarTimeline] : State.EditedTimeline.DisplayName;
 
-                var updateInterval = State.EditedTimeline.UpdateInterval;
-                var sec = updateInterval.TotalSeconds;
-
-                UpdateInterval = sec.ToString();
+                UpdateInterval = State.EditedTimeline.UpdateInterval.TotalSeconds.ToString();
 
                 var editedTimeline = (ExchangeCalendarTimeline)State.EditedTimeline;
                 // A timeline holding a token makes it the shared credentials, as the import does.
