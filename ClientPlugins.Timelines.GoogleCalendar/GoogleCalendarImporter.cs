@@ -34,21 +34,21 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             // service error and goes to the caller.
             return _googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds).Result
                 .SelectMany(
-                    a =>
+                    calendar =>
                     {
                         var group = createGroup();
-                        group.SourceId = a.Id;
+                        group.SourceId = calendar.Id;
                         var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
                         // DisplayKey keeps the name the factory gave the group before it is
                         // replaced by the calendar title.
                         group.DisplayKey = group.DisplayName;
-                        group.DisplayName = a.Title;
-                        group.Color = a.Color;
+                        group.DisplayName = calendar.Title;
+                        group.Color = calendar.Color;
                         // Keeps only timed events that overlap the range with strict comparisons.
                         // For a range starting at 10:00, an event from 9:00 to 10:00 is dropped.
-                        return a.CalendarEvents.Where(b => !b.IsAllDay && b.StartTime.DateTime < to && b.EndTime.DateTime > from).
+                        return calendar.CalendarEvents.Where(calendarEvent => !calendarEvent.IsAllDay && calendarEvent.StartTime.DateTime < to && calendarEvent.EndTime.DateTime > from).
                             Select(
-                                b =>
+                                calendarEvent =>
                                 {
                                     // The Select is lazy, so activities are created only when
                                     // ToArray runs at the end.
@@ -56,15 +56,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                                         createActivity();
                                     // Prefixing the group id keeps the same event id in two
                                     // calendars distinct.
-                                    result.SourceId = $"{group.GroupId}:{b.Id}";
+                                    result.SourceId = $"{group.GroupId}:{calendarEvent.Id}";
                                     result.DisplayName =
-                                        b.Summary +
-                                        (string.IsNullOrEmpty(b.Location)
+                                        calendarEvent.Summary +
+                                        (string.IsNullOrEmpty(calendarEvent.Location)
                                             ? ""
-                                            : $" ({b.Location})"
+                                            : $" ({calendarEvent.Location})"
                                         );
 
-                                    if (b.IsAllDay)
+                                    if (calendarEvent.IsAllDay)
                                     {
                                         result.StartTime = from.AsStartDate(dayStartShift);
                                         result.IsActive = true;
@@ -76,20 +76,20 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                                         // from.AsStartDate(dayStartShift). For example,
                                         // 23:00–01:00 becomes 00:00–01:00 when that boundary is
                                         // 00:00.
-                                        result.StartTime = from.AsStartDate(dayStartShift) > b.StartTime.DateTime
+                                        result.StartTime = from.AsStartDate(dayStartShift) > calendarEvent.StartTime.DateTime
                                             ? from.AsStartDate(dayStartShift)
-                                            : b.StartTime.DateTime;
+                                            : calendarEvent.StartTime.DateTime;
                                         // Likewise, the end is cut back to
                                         // to.AsStartDate(dayStartShift) when the event runs past
                                         // it.
-                                        result.EndTime = to.AsStartDate(dayStartShift) < b.EndTime.DateTime
+                                        result.EndTime = to.AsStartDate(dayStartShift) < calendarEvent.EndTime.DateTime
                                             ? to.AsStartDate(dayStartShift)
-                                            : b.EndTime.DateTime;
+                                            : calendarEvent.EndTime.DateTime;
                                     }
 
                                     result.Group = group;
-                                    result.DetailsDescription = result.DisplayName.GetPluginDetailsDescription(b.Description);
-                                    result.TooltipDescription = result.DisplayName.GetPluginTooltipDescription(b.Description);
+                                    result.DetailsDescription = result.DisplayName.GetPluginDetailsDescription(calendarEvent.Description);
+                                    result.TooltipDescription = result.DisplayName.GetPluginTooltipDescription(calendarEvent.Description);
 
                                     return result;
                                 }

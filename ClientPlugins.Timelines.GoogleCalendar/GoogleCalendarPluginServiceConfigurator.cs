@@ -9,7 +9,6 @@ public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
 	private readonly PluginContext pluginContext;
 
 	public GoogleCalendarPluginServiceConfigurator(PluginContext pluginContext)
-	    : base()
 	{
 		this.pluginContext = pluginContext;
 	}

@@ -20,7 +20,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 {
     public class GoogleCalendarService
     {
-        private readonly FileDataStore _credPath;
+        private readonly FileDataStore _credentialStore;
         private readonly string _clientSecret;
         private readonly string _clientId;
         private IDictionary<string, ColorDefinition> _calendarsColors;
@@ -43,7 +43,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             _clientId = "YOUR_GOOGLE_CLIENT_ID";
             // The second argument makes keyPath a full path rather than one under the user's
             // application data folder.
-            _credPath = new FileDataStore(keyPath, true);         
+            _credentialStore = new FileDataStore(keyPath, true);         
         }
 
         /// <summary>
@@ -68,7 +68,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                     clientSecrets,
                 scopes,
                 timelineKey,
-            cancellationToken, _credPath).ConfigureAwait(false);
+            cancellationToken, _credentialStore).ConfigureAwait(false);
             }
             catch (ArgumentException ae)
             {
@@ -92,9 +92,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 await LoadColors(timelineKey);
             using var service = await GetServices(timelineKey).ConfigureAwait(false);
 
-            var result = await GoogleApiService.GetCalendarEventsAsync(service, from, to, calendarIds, CalendarColors).ConfigureAwait(false);
-
-            return result;
+            return await GoogleApiService.GetCalendarEventsAsync(service, from, to, calendarIds, CalendarColors).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -104,9 +102,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         {
             using var service = await GetServices(timelineKey).ConfigureAwait(false);
             // Items are mapped in the order the API returns them, and every item starts unchecked.
-            var result = (await GoogleApiService.GetCalendarListAsync(service)).Items.Select(OnCreateCalendarListItem).ToArray();
-
-            return result;
+            return (await GoogleApiService.GetCalendarListAsync(service)).Items.Select(CreateCalendarListItem).ToArray();
         }
 
 
@@ -132,7 +128,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             return service;
         }
 
-        private GoogleCalendarListItem OnCreateCalendarListItem(CalendarListEntry listEntry)
+        private GoogleCalendarListItem CreateCalendarListItem(CalendarListEntry listEntry)
         {
             GoogleCalendarListItem item = new GoogleCalendarListItem()
             {

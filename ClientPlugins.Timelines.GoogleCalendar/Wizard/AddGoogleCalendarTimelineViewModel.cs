@@ -243,7 +243,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             return _credential != null;
         }
 
-        private bool GetTimeline()
+        private bool CreateOrUpdateTimeline()
         {
             // Hidden first so an earlier status does not stay on screen while saving.
             ConnectionStatusVisible = false;
@@ -294,11 +294,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             return true;
         }
 
-        private bool GetTimelineOnDispatcher()
+        private bool CreateOrUpdateTimelineOnDispatcher()
         {
-            // GetTimeline sets bound properties and may show an error dialog, so it runs on the UI
-            // thread even when called from a worker.
-            return Application.Current.Dispatcher.Invoke(() => GetTimeline());
+            // CreateOrUpdateTimeline sets bound properties and may show an error dialog, so it runs on
+            // the UI thread even when called from a worker.
+            return Application.Current.Dispatcher.Invoke(() => CreateOrUpdateTimeline());
         }
 
         public override WizardModel<TimelineEditorWizardState> GetNextPage()
@@ -325,8 +325,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         public override async Task<bool> CanMoveToNextPage()
         {
             // Runs on a worker thread that then blocks on the dispatcher, so the caller awaits
-            // without calling GetTimeline directly.
-            return await Task.Factory.StartNew(GetTimelineOnDispatcher);
+            // without calling CreateOrUpdateTimeline directly.
+            return await Task.Factory.StartNew(CreateOrUpdateTimelineOnDispatcher);
         }
     }
 }
