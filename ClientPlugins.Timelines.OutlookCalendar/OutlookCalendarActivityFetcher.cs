@@ -48,9 +48,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                                              outlookCalendarTimeline.UseCategories,
                                                              () => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline),
                                                              () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
-                                                             currentDate.AsStartDateTime((TimeSpan) timelineDayStartShift),
-                                                             (currentDate + 1).AsStartDateTime((TimeSpan) timelineDayStartShift),
-                                                             (TimeSpan) timelineDayStartShift);
+                                                             currentDate.AsStartDateTime(timelineDayStartShift),
+                                                             (currentDate + 1).AsStartDateTime(timelineDayStartShift),
+                                                             timelineDayStartShift);
                 
                 // Within a day, latest-ending activity comes first, matching the newest-first
                 // order across days.

@@ -56,7 +56,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                                          () => _timelineEntityFactory.Create<Activity>(
                                                              outlookCalendarTimeline),
                                               fromLocalTime, toLocalTime,
-                                              (TimeSpan)_globalAppSettings.GetSnapshot()
+                                              _globalAppSettings.GetSnapshot()
                                                                 .GetDayStartShift()),
                                           Array.Empty<Folder>(), null)), null);
                         }

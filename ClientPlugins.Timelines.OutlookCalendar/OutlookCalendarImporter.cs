@@ -29,7 +29,7 @@ public static class OutlookCalendarImporter
     /// </summary>
     public static Activity[] GetEvents(List<OutlookCalendar> outlookCalendars, bool useCategories, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, TimeSpan dayStartShift)
     {
-        object o = null;
+        object outlook = null;
         try
         {
             try
@@ -38,7 +38,7 @@ public static class OutlookCalendarImporter
                 {
                     // Attaching to a running Outlook is tried first; a new instance is created
                     // only when attaching fails with a COMException.
-                    o = MarshalEx.GetActiveObject("Outlook.Application");
+                    outlook = MarshalEx.GetActiveObject("Outlook.Application");
                 }
                 catch (System.IO.FileNotFoundException ex)
                 {
@@ -47,18 +47,18 @@ public static class OutlookCalendarImporter
                     if (!ex.Message.Contains("'OLMAPI32.DLL'"))
                         throw;
                     ApplicationLog.WriteError(ex);
-                    o = MarshalEx.GetActiveObject("Outlook.Application");
+                    outlook = MarshalEx.GetActiveObject("Outlook.Application");
                 }
             }
             catch (COMException ex)
             {
                 ApplicationLog.WriteError(ex);
-                o = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
+                outlook = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
             }
-            object session = o.GetType().InvokeMember("Session", System.Reflection.BindingFlags.GetProperty, null, o, System.Array.Empty<object>());
+            object session = outlook.GetType().InvokeMember("Session", System.Reflection.BindingFlags.GetProperty, null, outlook, System.Array.Empty<object>());
             var list = new List<Activity>();
             var groups = new OutlookGroups();
-            object nameSpace = o.GetType().InvokeMember("GetNameSpace", System.Reflection.BindingFlags.InvokeMethod, null, o, new object[] { "MAPI" });
+            object nameSpace = outlook.GetType().InvokeMember("GetNameSpace", System.Reflection.BindingFlags.InvokeMethod, null, outlook, new object[] { "MAPI" });
             try
             {
                 // Category groups are optional: a COMException while reading categories leaves the
@@ -70,7 +70,7 @@ public static class OutlookCalendarImporter
                     group.Color = OutlookGroups.MapOutlookColorToColor((int)oCat.GetType().InvokeMember("Color", System.Reflection.BindingFlags.GetProperty, null, oCat, System.Array.Empty<object>()));
                     group.DisplayName = oCat.GetType().InvokeMember("Name", System.Reflection.BindingFlags.GetProperty, null, oCat, System.Array.Empty<object>()).ToString();
                     group.DisplayKey = group.DisplayName;
-                    ((TimelineEntity)group).SourceId = group.DisplayName;
+                    group.SourceId = group.DisplayName;
                     groups.Add(group);
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(oCat);
                 }
@@ -96,7 +96,7 @@ public static class OutlookCalendarImporter
                 group.Color = outlookCalendar.Color;
                 group.DisplayName = outlookCalendar.Name;
                 group.DisplayKey = group.DisplayName;
-                ((TimelineEntity)group).SourceId = outlookCalendar.OutlookCalendarId;
+                group.SourceId = outlookCalendar.OutlookCalendarId;
                 // Each calendar's group becomes the default, so appointments without a matching
                 // category fall into the calendar they came from.
                 groups.SetDefaultGroup(group);
@@ -105,15 +105,15 @@ public static class OutlookCalendarImporter
                 inboxCalendarItems.GetType().InvokeMember("Sort", System.Reflection.BindingFlags.InvokeMethod, null, inboxCalendarItems, new object[] { "[Start]", false });
                 inboxCalendarItems.GetType().InvokeMember("IncludeRecurrences", System.Reflection.BindingFlags.SetProperty, null, inboxCalendarItems, new object[] { true });
                 object restrictedItems = inboxCalendarItems.GetType().InvokeMember("Restrict", System.Reflection.BindingFlags.InvokeMethod, null, inboxCalendarItems, new object[] { restrictions });
-                object occurrences = restrictedItems.GetType().InvokeMember("GetFirst", System.Reflection.BindingFlags.InvokeMethod, null, restrictedItems, null);
+                object occurrence = restrictedItems.GetType().InvokeMember("GetFirst", System.Reflection.BindingFlags.InvokeMethod, null, restrictedItems, null);
                 // Subject groups are rebuilt for each calendar and matched case-insensitively
                 // through lowercased keys.
                 var dynamicGroups = new Dictionary<string, Group>();
-                while (occurrences != null)
+                while (occurrence != null)
                 {
-                    var start = (DateTime)occurrences.GetType().InvokeMember("Start", System.Reflection.BindingFlags.GetProperty, null, occurrences, null);
-                    var end = (DateTime)occurrences.GetType().InvokeMember("End", System.Reflection.BindingFlags.GetProperty, null, occurrences, null);
-                    var allDayEvent = (bool)occurrences.GetType().InvokeMember("AllDayEvent", System.Reflection.BindingFlags.GetProperty, null, occurrences, null);
+                    var start = (DateTime)occurrence.GetType().InvokeMember("Start", System.Reflection.BindingFlags.GetProperty, null, occurrence, null);
+                    var end = (DateTime)occurrence.GetType().InvokeMember("End", System.Reflection.BindingFlags.GetProperty, null, occurrence, null);
+                    var allDayEvent = (bool)occurrence.GetType().InvokeMember("AllDayEvent", System.Reflection.BindingFlags.GetProperty, null, occurrence, null);
 
                     // Restrict is only a coarse filter, so the overlap is rechecked here;
                     // zero-length or reversed timed items are dropped.
@@ -124,21 +124,21 @@ public static class OutlookCalendarImporter
                     {
                         // Each occurrence is released before moving on, so skipped items do not
                         // hold COM references.
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(occurrences);
-                        occurrences = restrictedItems.GetType().InvokeMember("GetNext", System.Reflection.BindingFlags.InvokeMethod, null, restrictedItems, null);
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(occurrence);
+                        occurrence = restrictedItems.GetType().InvokeMember("GetNext", System.Reflection.BindingFlags.InvokeMethod, null, restrictedItems, null);
                         continue;
                     }
 
-                    string subject = occurrences.GetType().InvokeMember("Subject", System.Reflection.BindingFlags.GetProperty, null, occurrences, null).ToString();
-                    string senderName = occurrences.GetType().InvokeMember("SenderName", System.Reflection.BindingFlags.GetProperty, null, occurrences, null).ToString();
-                    string location = occurrences.GetType().InvokeMember("Location", System.Reflection.BindingFlags.GetProperty, null, occurrences, null).ToString();
-                    string entryId = occurrences.GetType().InvokeMember("EntryID", System.Reflection.BindingFlags.GetProperty, null, occurrences, null).ToString();
-                    string body = occurrences.GetType().InvokeMember("Body", System.Reflection.BindingFlags.GetProperty, null, occurrences, null).ToString();
+                    string subject = occurrence.GetType().InvokeMember("Subject", System.Reflection.BindingFlags.GetProperty, null, occurrence, null).ToString();
+                    string senderName = occurrence.GetType().InvokeMember("SenderName", System.Reflection.BindingFlags.GetProperty, null, occurrence, null).ToString();
+                    string location = occurrence.GetType().InvokeMember("Location", System.Reflection.BindingFlags.GetProperty, null, occurrence, null).ToString();
+                    string entryId = occurrence.GetType().InvokeMember("EntryID", System.Reflection.BindingFlags.GetProperty, null, occurrence, null).ToString();
+                    string body = occurrence.GetType().InvokeMember("Body", System.Reflection.BindingFlags.GetProperty, null, occurrence, null).ToString();
 
                     var instance = getNewActivity();
-                    ((TimelineEntity)instance).SourceId = entryId;
+                    instance.SourceId = entryId;
                     instance.DisplayName = subject + (string.IsNullOrEmpty(location) ? "" : " (" + location + ")");
-                    string category = occurrences.GetType().InvokeMember("Categories", System.Reflection.BindingFlags.GetProperty, null, occurrences, null).ToString();
+                    string category = occurrence.GetType().InvokeMember("Categories", System.Reflection.BindingFlags.GetProperty, null, occurrence, null).ToString();
 
                     if (useCategories)
                     {
@@ -149,14 +149,14 @@ public static class OutlookCalendarImporter
                         var groupName = subject;
                         if (!dynamicGroups.ContainsKey(groupName.ToLower()))
                         {
-                            var group2 = getNewGroup();
-                            group2.DisplayName = groupName;
-                            group2.DisplayKey = group2.DisplayName;
-                            group2.Color = RandomColorGenerator.GetRandomColor(groupName);
-                            ((TimelineEntity)group2).SourceId = groupName;
+                            var subjectGroup = getNewGroup();
+                            subjectGroup.DisplayName = groupName;
+                            subjectGroup.DisplayKey = subjectGroup.DisplayName;
+                            subjectGroup.Color = RandomColorGenerator.GetRandomColor(groupName);
+                            subjectGroup.SourceId = groupName;
                             // The first subject seen sets the group's display casing and its
                             // color, which is derived from that subject.
-                            dynamicGroups.Add(groupName.ToLower(), group2);
+                            dynamicGroups.Add(groupName.ToLower(), subjectGroup);
                         }
 
                         instance.Group = dynamicGroups[groupName.ToLower()];
@@ -170,9 +170,8 @@ public static class OutlookCalendarImporter
                             ? (!string.IsNullOrEmpty(body) ? "Sender name: " + senderName + Environment.NewLine + body : "Sender name: " + senderName)
                             : body;
                     instance.TooltipDescription = tooltip;
-                    var detailsDescription = tooltip;
-                    instance.DetailsDescription = instance.DisplayName.GetPluginDetailsDescription(detailsDescription);
-                    instance.TooltipDescription = instance.DisplayName.GetPluginTooltipDescription(detailsDescription);
+                    instance.DetailsDescription = instance.DisplayName.GetPluginDetailsDescription(tooltip);
+                    instance.TooltipDescription = instance.DisplayName.GetPluginTooltipDescription(tooltip);
                     if (allDayEvent)
                     {
                         instance.StartTime = from;
@@ -187,8 +186,8 @@ public static class OutlookCalendarImporter
                         instance.EndTime = (to < end) ? to : end;
                     }
                     list.Add(instance);
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(occurrences);
-                    occurrences = restrictedItems.GetType().InvokeMember("GetNext", System.Reflection.BindingFlags.InvokeMethod, null, restrictedItems, null);
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(occurrence);
+                    occurrence = restrictedItems.GetType().InvokeMember("GetNext", System.Reflection.BindingFlags.InvokeMethod, null, restrictedItems, null);
                 }
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(restrictedItems);
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(inboxCalendarItems);
@@ -201,8 +200,8 @@ public static class OutlookCalendarImporter
         }
         finally
         {
-            if (o != null)
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(o);
+            if (outlook != null)
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(outlook);
         }
     }
 

@@ -44,9 +44,8 @@ public class OutlookCalendarTimeline : Timeline
 
             if(value == null)
             {
-                var newValue = true;
-                UseCategories = newValue;
-                return newValue;
+                UseCategories = true;
+                return true;
 
             }
 

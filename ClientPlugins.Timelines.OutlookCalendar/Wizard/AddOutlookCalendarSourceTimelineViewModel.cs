@@ -189,8 +189,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
         public override Task<bool> CanMoveToNextPage()
             => Task.Run(() => Application.Current.Dispatcher.Invoke(() =>
             {
-                int foo;
-                if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out foo))
+                if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out _))
                 {
                     UpdateInterval = "900";
                 }
