@@ -54,7 +54,7 @@ public class AcrobatRetreiver : DocumentRetreiverBase
         object pdDoc = null;
         object jsObj = null;
         object jsDoc = null;
-        object avalue = null;
+        object pathValue = null;
         try
         {
             // Creating the "AcroExch.avdoc" COM object can throw if that ProgID is not registered;
@@ -64,7 +64,7 @@ public class AcrobatRetreiver : DocumentRetreiverBase
 
             if (pdDoc == null)
             {
-                ApplicationLog.WriteInfo($"Could not get PDDoc instance");
+                ApplicationLog.WriteInfo("Could not get PDDoc instance");
                 return null;
             }
 
@@ -72,11 +72,11 @@ public class AcrobatRetreiver : DocumentRetreiverBase
 
             jsDoc = Invoke(jsObj, "GetDocument", BindingFlags.InvokeMethod);
 
-            avalue = Invoke(jsDoc, "path", BindingFlags.GetProperty);
+            pathValue = Invoke(jsDoc, "path", BindingFlags.GetProperty);
 
-            if (avalue != null)
+            if (pathValue != null)
             {
-                var path = avalue.ToString();
+                var path = pathValue.ToString();
                 if (path.StartsWith("/"))
                 {
                     // A path of the form "/C/dir/file.pdf" becomes "C:\dir\file.pdf": the second
