@@ -46,10 +46,10 @@ namespace Plugins.BluebeamRevu
 				}
 
 				RetreiveFilesFromIndex( application.ProductMajorPart.Value );
-				var fi = $"{fileName.TrimEnd( '-' )}";
+				var indexKey = fileName.TrimEnd( '-' );
 
 				IReadOnlyDictionary<string, DocumentRecord>? documents = _loadedIndex.GetValueOrDefault( application.ProductMajorPart.Value );
-				var document = documents?.GetValueOrDefault( fi );
+				var document = documents?.GetValueOrDefault( indexKey );
 				if ( document is null )
 				{
 					ApplicationLog.WriteInfo( $"Document \"{fileName}\" was not found in the BB index" );
@@ -133,10 +133,10 @@ namespace Plugins.BluebeamRevu
 
 			_loadedIndex[ productMajorPart ] =
 				ReadIndexFile( indexFile )
-					.Select( doc => new { First = Path.GetFileNameWithoutExtension( doc.FileName ), Second = doc } )
-					.GroupBy( item => item.First )
-					.Select( group => group.OrderByDescending( item => item.Second.LastWriteUtc ).First() )
-					.ToDictionary( item => item.First, item => item.Second );
+					.Select( doc => new { Name = Path.GetFileNameWithoutExtension( doc.FileName ), Document = doc } )
+					.GroupBy( item => item.Name )
+					.Select( group => group.OrderByDescending( item => item.Document.LastWriteUtc ).First() )
+					.ToDictionary( item => item.Name, item => item.Document );
 
 			// Save modification time of the indexFile
 			_prevIndexRetrieveMap[ productMajorPart ] = indexFile.LastWriteTimeUtc;
