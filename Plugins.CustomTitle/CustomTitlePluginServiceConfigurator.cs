@@ -16,12 +16,11 @@ namespace Plugins.CustomTitle
 
         public void ConfigureServices(IServiceCollection services)
         {
-            CustomTitleRetreiver customTitleRetreiver = null;
-            var jumpListRecentFileRetrieveer = new JumpListRecentFileRetriever();
-            services.AddSingleton(jumpListRecentFileRetrieveer);
+            var jumpListRecentFileRetriever = new JumpListRecentFileRetriever();
+            services.AddSingleton(jumpListRecentFileRetriever);
             // The retriever is created by hand so that the same instance is registered under both
             // IDocumentRetreiver and its own type.
-            customTitleRetreiver = new CustomTitleRetreiver(_pluginContext.AssemblyDir, _pluginContext.ContentDir, jumpListRecentFileRetrieveer);
+            var customTitleRetreiver = new CustomTitleRetreiver(_pluginContext.AssemblyDir, _pluginContext.ContentDir, jumpListRecentFileRetriever);
             services.AddSingleton<IDocumentRetreiver>(customTitleRetreiver);
             // The plugin constructor receives this instance through its own type.
             services.AddSingleton(customTitleRetreiver);

@@ -157,13 +157,12 @@ namespace Plugins.CustomTitle
 							if (jumpListRecentFileRetriever.IsEnabled)
 							{
 								(string retrievedDocumentName, bool isCacheable) = jumpListRecentFileRetriever.GetRecentFilePathDocument(documentGroupName, application.ProcessId.Value);
-								var result = new DocumentInfo
+								cachedDocument = new DocumentInfo
 								{
 									DocumentGroupName = documentGroupName,
 									DocumentName = retrievedDocumentName ?? documentName,
 									DocumentType = "Custom title"
 								};
-								cachedDocument = result;
 								// A jump-list result is cached only when it is cacheable and
 								// either found a file or has used up its retries. Otherwise the
 								// lookup is repeated on a later call.
