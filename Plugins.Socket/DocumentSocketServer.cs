@@ -97,8 +97,7 @@ namespace Plugins.Socket
                 resolvedDocumentName = GetDocumentName(message.Document, documentType);
             }
 
-            string? resolvedDocumentPath = resolvedDocumentName;
-            if (resolvedDocumentPath is null)
+            if (resolvedDocumentName is null)
             {
                 return null;
             }
@@ -106,13 +105,13 @@ namespace Plugins.Socket
             string? documentGroup = message.DocumentGroup;
             if (documentGroup is null)
             {
-                documentGroup = GetDocumentGroup(resolvedDocumentPath, documentType);
+                documentGroup = GetDocumentGroup(resolvedDocumentName, documentType);
             }
 
             return new DocumentInfo
             {
                 DocumentGroupName = documentGroup,
-                DocumentName = resolvedDocumentPath,
+                DocumentName = resolvedDocumentName,
                 DocumentType = documentType,
                 Title = message.Title
             };
