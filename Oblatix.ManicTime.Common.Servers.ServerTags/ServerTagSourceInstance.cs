@@ -158,8 +158,8 @@ public class ServerTagSourceInstance : BasicTagSourceInstance
     public override void UpdateSettings(ITagSourceSettings settings)
     {
         _settings = (ServerTagSourceSettings)settings;
-        var defaultInterval = _settings.TagRefreshInterval == null ? DefaultUpdateInterval :
+        var refreshInterval = _settings.TagRefreshInterval == null ? DefaultUpdateInterval :
             TimeSpan.FromSeconds(_settings.TagRefreshInterval.Value);
-        UpdateRefreshInterval(defaultInterval);
+        UpdateRefreshInterval(refreshInterval);
     }
 }
